@@ -1,0 +1,19 @@
+using LiteDB;
+
+namespace OfficeCommon.Models
+{
+    public class NoteInfoDb
+    {
+        /// <summary>
+        /// LiteDB document key. An int Id of 0 lets LiteDB assign the next value on insert.
+        /// </summary>
+        [BsonId]
+        public int Id
+        {
+            get;
+            set;
+        }
+
+        public string InternalId { get; set; }
+    }
+}

@@ -1,0 +1,23 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PriteTec.Windows
+{
+    /// <summary>
+    /// Interaction logic for ImportNotesWindow.xaml
+    /// </summary>
+    public partial class ImportNotesWindow : Window
+    {
+        public ImportNotesWindow()
+        {
+            InitializeComponent();
+        }
+        /// <summary>
+        /// Closing without setting DialogResult makes ShowDialog return false to the caller.
+        /// </summary>
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            this.Close();
+        }
+    }
+}

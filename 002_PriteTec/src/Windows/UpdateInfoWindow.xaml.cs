@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace PriteTec.Windows
+{
+    /// <summary>
+    /// Interaction logic for UpdateInfoWindow.xaml
+    /// </summary>
+    public partial class UpdateInfoWindow : Window
+    {
+        public UpdateInfoWindow()
+        {
+            // Builds the window from its XAML, whose content is an empty Grid.
+            InitializeComponent();
+        }
+    }
+}
