@@ -14,7 +14,7 @@ namespace OfficeCommon.Helpers
         /// <param name="ex">The exception object.</param>
         /// <param name="method">The method info.</param>
         /// <param name="values">Param values passed to the method.</param>
-        public static void AddAdditionalParams<T>(T ex, MethodBase method, params object[] values)
+        public static void AddAdditionalParams<T>(this T ex, MethodBase method, params object[] values)
             where T : Exception
         {
             // A null exception or null Data is skipped without error.

@@ -28,13 +28,11 @@ namespace OfficeCommon.Misc
         public event EventHandler CanExecuteChanged;
 
         /// <summary>
-        /// A non-null parameter goes to the one-argument action and null goes to the parameterless
-        /// one. Each constructor sets only one of them, so the parameter passed must match the
-        /// constructor used.
+        /// Runs the action the constructor set; the one-argument action gets the parameter.
         /// </summary>
         public void Execute(object parameter)
         {
-            if (parameter != null)
+            if (_executeMethodWithParam != null)
                 _executeMethodWithParam(parameter);
             else
                 _executeMethod();

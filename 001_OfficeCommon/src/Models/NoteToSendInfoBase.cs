@@ -1,9 +1,6 @@
-using OfficeCommon.Logger;
 using System;
 using System.Globalization;
 using LiteDB;
-using OfficeCommon.ViewModels;
-using OfficeCommon.Database;
 using OfficeCommon.Helpers;
 using System.IO;
 
@@ -234,10 +231,9 @@ namespace OfficeCommon.Models
                 try
                 {
                     // GetExtension returns the extension with its leading dot, or null for a null
-                    // path, which falls through to file.png. The comparisons are case-sensitive,
-                    // so ".PDF" also gets file.png. A path GetExtension rejects ends in the catch
-                    // and an empty image path.
-                    string exeExt = System.IO.Path.GetExtension(FileSystemPath);
+                    // path, which falls through to file.png. A path GetExtension rejects ends in the
+                    // catch and an empty image path.
+                    string exeExt = System.IO.Path.GetExtension(FileSystemPath)?.ToLowerInvariant();
 
                     if (exeExt == ".xls" || exeExt == ".xlsx")
                         return "/OfficeCommon;component/Resources/excel.png";

@@ -1,0 +1,9 @@
+namespace OfficeCommon.Controls
+{
+    /// <summary>
+    /// One cell of a MatrixRow.
+    /// </summary>
+    public class MatrixColumn : BaseViewModel
+    {
+    }
+}
