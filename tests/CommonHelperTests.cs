@@ -76,11 +76,13 @@ namespace Tests
                 db.DbUpdateUploaderFileInfo(note);
                 db.DbUpdateUploaderFileInfo(new NoteToSendInfoBase { FileName = "b.pdf", AppKey = 2 });
                 note.Progress = "Completed";
+                note.ParentNoteId = "n1";
                 db.DbUpdateUploaderFileInfo(note);
 
                 var rows = db.GetAllUploaderFileInfo(1);
                 Assert.Single(rows);
                 Assert.Equal("Completed", rows[0].Progress);
+                Assert.Equal("n1", rows[0].ParentNoteId);
                 Assert.Equal(2, db.GetAllUploaderFileInfo(1, allFiles: true).Count);
 
                 db.DbDeleteFileEntryForUploader(note.NoteToSendInfoID);

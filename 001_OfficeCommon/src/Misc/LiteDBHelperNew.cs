@@ -40,8 +40,8 @@ namespace OfficeCommon.Misc
                     var idx = filechecksums.FindOne(x => x.NoteToSendInfoID == noteToSendInfo.NoteToSendInfoID);
                     if (idx != null)
                     {
-                        // Only the fields below are copied. Any other field on the stored record
-                        // keeps its old value.
+                        // The fields below are copied, so a revision after a restart still
+                        // finds its note; any other field on the stored record keeps its old value.
                         idx.FileName = noteToSendInfo.FileName;
                         idx.FileSystemPath = noteToSendInfo.FileSystemPath;
                         idx.CheckSum = noteToSendInfo.CheckSum;
@@ -54,6 +54,12 @@ namespace OfficeCommon.Misc
                         idx.TagIds = noteToSendInfo.TagIds;
                         idx.ShareSettings = noteToSendInfo.ShareSettings;
                         idx.Category = noteToSendInfo.Category;
+                        idx.S3Id = noteToSendInfo.S3Id;
+                        idx.ParentNoteId = noteToSendInfo.ParentNoteId;
+                        idx.AttachmentNoteId = noteToSendInfo.AttachmentNoteId;
+                        idx.IsAddAttachment = noteToSendInfo.IsAddAttachment;
+                        idx.IsSelectedForAutoUpload = noteToSendInfo.IsSelectedForAutoUpload;
+                        idx.Tags = noteToSendInfo.Tags;
                         filechecksums.Update(idx);
                     }
                     else
