@@ -28,7 +28,6 @@ using System.Net;
 using OfficeCommon.Windows;
 using System.Text;
 using System.Windows.Input;
-using OfficeCommon.VM;
 using System.Windows.Threading;
 using System.Xml;
 using OneNoteSelectedText;
@@ -355,6 +354,7 @@ namespace TaldaTro
                 commonHelper = new OfficeCommon.CommonHelper(OfficeConstants.onenoteDbKey);
 
                 SendStatusList = new List<NoteToSendInfoBase>();
+                HideMailStatusWindow = Properties.Settings.Default.hideMailStatusWindow;
 
                 RetryCmd = new DelegateCommand(OnRetryClick);
                 CloseMailStatusCmd = new DelegateCommand(OnCloseMailStatusWindowClick);
@@ -374,6 +374,7 @@ namespace TaldaTro
 
         public void OnConnection(object Application, ext_ConnectMode ConnectMode, object AddInInst, ref Array custom)
         {
+            ApplicationManager.HostApplication = (Microsoft.Office.Interop.OneNote.Application)Application;
             int count = (custom == null ? 0 : custom.Length);
             logger.WriteLine(string.Format("OnConnection(ConnectionMode:{0},{1})", ConnectMode, count));
         }
@@ -395,6 +396,7 @@ namespace TaldaTro
             // Failed notes are written to disc before the UI is torn down, so they are saved even
             // if the shutdown below throws.
             SaveFailedNotesToDisc();
+            SaveAllUploadsToDisc();
             int count = (custom == null ? 0 : custom.Length);
             logger.WriteLine(string.Format("OnBeginShutdown({0})", count));
             try
@@ -514,21 +516,24 @@ namespace TaldaTro
             {
                 Microsoft.Office.Interop.OneNote.Application oneNoteApp = appManager.Application;
                 string currentNotebookID = oneNoteApp.Windows.CurrentWindow.CurrentNotebookId;
-                oneNoteApp.GetPageContent(currentNotebookID, out pageXml);
+                oneNoteApp.GetHierarchy(currentNotebookID, Microsoft.Office.Interop.OneNote.HierarchyScope.hsSelf, out pageXml);
                 doc = new XmlDocument();
                 doc.LoadXml(pageXml);
                 var currentNotebookName = doc.DocumentElement.GetAttribute("name");
                 pageXml = "";
                 string currentSectionGroupID = oneNoteApp.Windows.CurrentWindow.CurrentSectionGroupId;
 
-                if (string.IsNullOrEmpty(currentSectionGroupID) || string.IsNullOrEmpty(pageXml))
-                    oneNoteApp.GetPageContent(currentSectionGroupID, out pageXml);
-                doc = new XmlDocument();
-                doc.LoadXml(pageXml);
-                var currentSectionGroupName = doc.DocumentElement.GetAttribute("name");
+                var currentSectionGroupName = "";
+                if (!string.IsNullOrEmpty(currentSectionGroupID))
+                {
+                    oneNoteApp.GetHierarchy(currentSectionGroupID, Microsoft.Office.Interop.OneNote.HierarchyScope.hsSelf, out pageXml);
+                    doc = new XmlDocument();
+                    doc.LoadXml(pageXml);
+                    currentSectionGroupName = doc.DocumentElement.GetAttribute("name");
+                }
                 pageXml = "";
                 string currentSectionID = oneNoteApp.Windows.CurrentWindow.CurrentSectionId;
-                oneNoteApp.GetPageContent(currentSectionID, out pageXml);
+                oneNoteApp.GetHierarchy(currentSectionID, Microsoft.Office.Interop.OneNote.HierarchyScope.hsPages, out pageXml);
                 doc = new XmlDocument();
                 doc.LoadXml(pageXml);
                 var currentSectionIDName = doc.DocumentElement.GetAttribute("name");
@@ -564,8 +569,9 @@ namespace TaldaTro
                             {
                                 var attribute = des.Attribute("pathCache");
                                 string filePath = attribute.Value;
+                                // pathSource is optional (absent for some inserted files) and unused.
                                 var attributeFileName = des.Attribute("pathSource");
-                                string fileName = attributeFileName.Value;
+                                string fileName = attributeFileName?.Value;
                                 var attributeFileFullName = des.Attribute("preferredName");
                                 string fileFullName = attributeFileFullName.Value;
                                 Byte[] attachedFileContent = System.IO.File.ReadAllBytes(filePath);
@@ -1018,7 +1024,7 @@ namespace TaldaTro
         {
             // Progress is stored as the enum name string, so it is compared with Enum.GetName
             // rather than with the enum value.
-            int success = SendStatusList.Count(nts => nts.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Success));
+            int success = SendStatusList.Count(nts => nts.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Completed));
             // totalUploadsCount is a running total kept by callers, not recounted here. A zero
             // total gives 0 % instead of a division by zero. Example: 3 successes of 4 tasks gives
             // 75.
@@ -1053,7 +1059,7 @@ namespace TaldaTro
                     // current length of SendStatusList. It only does so while the status window
                     // exists.
                     totalUploadsCount = SendStatusList.Count();
-                    int success = SendStatusList.Count(nts => nts.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Success));
+                    int success = SendStatusList.Count(nts => nts.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Completed));
                     mailStatusWindow.Dispatcher.Invoke(new Action(() => {
                         // With an empty list the bar keeps its previous value; only the text
                         // changes, to "0 of 0".
@@ -1378,7 +1384,7 @@ namespace TaldaTro
                 {
                     // The successful entries are copied with ToList before they are removed from
                     // AllUploadsList, for the same reason. Failed entries stay in the list.
-                    List<NoteToSendInfoBase> SecondList = AllUploadsList.Where(sst => sst.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Success)).ToList();
+                    List<NoteToSendInfoBase> SecondList = AllUploadsList.Where(sst => sst.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Completed)).ToList();
                     foreach (var item in SecondList)
                         AllUploadsList.Remove(item);
                     RefreshMailStatusDatagrid();
@@ -1399,7 +1405,7 @@ namespace TaldaTro
             {
                 // The successful items are first copied with ToList, so removing them from
                 // SendStatusList does not change a sequence while it is being enumerated.
-                List<NoteToSendInfoBase> FirstList = SendStatusList.Where(sst => sst.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Success)).ToList();
+                List<NoteToSendInfoBase> FirstList = SendStatusList.Where(sst => sst.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Completed)).ToList();
                 foreach (var item in FirstList)
                 {
                     SendStatusList.Remove(item);
@@ -1532,8 +1538,8 @@ namespace TaldaTro
                     for (int i = FailedNoteDueToInternetList.Count - 1; i >= 0; i--)
                     {
                         NoteToSendInfoBase note = FailedNoteDueToInternetList[i];
-                        if (entityIdQueue.Contains(note.FileAppDataPath) || note.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Success))
-                            return;
+                        if (entityIdQueue.Contains(note.FileAppDataPath) || note.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Completed))
+                            continue;
                         entityIdQueue.Add(note.FileAppDataPath);
                         sendToDalretoVM = new SendToDalretoVM(this, note);
                     }
@@ -1559,7 +1565,7 @@ namespace TaldaTro
                     // Only successes, and failures for a reason other than "NoInternet", are
                     // written to this file. Notes that failed for lack of internet are kept in
                     // FailedNoteDueToInternetList and saved to InternetFailedNotes.txt instead.
-                    if (x.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Success) ||
+                    if (x.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Completed) ||
                         (x.Progress == Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Failed) && x.FailureReason != "NoInternet"))
                     {
                         // Each entry is copied into a fresh object, so only the listed fields

@@ -109,10 +109,7 @@ namespace TaldaTro
                 if (AskForProxyPasswordAgain)
                 {
                     if (string.IsNullOrEmpty(Settings.Default.ProxyUsername.Trim()))
-                    {
-                        var frm = new ProxyCredentialForm() { TopMost = true };
-                        frm.ShowDialog();
-                    }
+                        ShowProxyCredentialForm();
                     ntLoginHandler = (Settings.Default.IsManualProxyMode) ? GetManualHttpClientHandler() : GetAutoHttpClienthandler();
 
                     testHttpClient = new HttpClient(ntLoginHandler);
@@ -142,6 +139,22 @@ namespace TaldaTro
                 LogExceptionOnSystem(ex.ToString());
                 return null;
             }
+        }
+
+        /// <summary>
+        /// Callers run on pool (MTA) threads, so the WPF-hosting form gets its own STA thread,
+        /// and the caller waits until it is closed.
+        /// </summary>
+        private static void ShowProxyCredentialForm()
+        {
+            Thread thread = new Thread(() =>
+            {
+                var frm = new ProxyCredentialForm() { TopMost = true };
+                frm.ShowDialog();
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
         }
 
         private static HttpClientHandler GetManualHttpClientHandler()
@@ -460,7 +473,7 @@ namespace TaldaTro
             }
             try
             {
-                ribbon.FetchUserAndTagsBG(null);
+                ribbon.FetchUserAndTagsBG(null, false);
             }
             catch (Exception ex)
             {
@@ -579,28 +592,6 @@ namespace TaldaTro
                     List<string> discoveredSharedGroups = new List<string>();
                     if (!string.IsNullOrEmpty(noteShareSettings))
                         discoveredShareSettings = noteShareSettings.Replace("@", "").Split(',').ToList();
-                    try
-                    {
-                        if (noteHtml != null)
-                        {
-                            foreach (var item in noteHtml.jobject["result"]["allowed"].Values())
-                            {
-                                string existingUser = item.ToString();
-                                if (discoveredSharedGroups.Any(t => t.ToUpper() == existingUser.ToUpper()))
-                                    discoveredTickersNoBrackets.Remove(existingUser);
-                            }
-                            foreach (var item in noteHtml.jobject["result"]["allowed_groups"].Values())
-                            {
-                                string existingUserGroup = item.ToString();
-                                if (discoveredSharedGroups.Any(t => t.ToUpper() == existingUserGroup.ToUpper()))
-                                    discoveredTickersNoBrackets.Remove(existingUserGroup);
-                            }
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        LogExceptionOnSystem(ex.ToString());
-                    }
                     if (discoveredShareSettings != null)
                     {
                         foreach (var setting in discoveredShareSettings)
@@ -610,6 +601,26 @@ namespace TaldaTro
                             else
                                 discoveredSharedUsers.Add(setting);
                         }
+                    }
+                    try
+                    {
+                        if (noteHtml != null)
+                        {
+                            foreach (var item in noteHtml.jobject["result"]["allowed"].Values())
+                            {
+                                string existingUser = item.ToString();
+                                discoveredSharedUsers.RemoveAll(t => t.ToUpper() == existingUser.ToUpper());
+                            }
+                            foreach (var item in noteHtml.jobject["result"]["allowed_groups"].Values())
+                            {
+                                string existingUserGroup = item.ToString();
+                                discoveredSharedGroups.RemoveAll(t => t.ToUpper() == existingUserGroup.ToUpper());
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        LogExceptionOnSystem(ex.ToString());
                     }
 
                     if (discoveredSharedGroups != null)

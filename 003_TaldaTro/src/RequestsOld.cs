@@ -221,7 +221,7 @@ namespace TaldaTro
                     Settings.Default.apid = "";
                     Helper.DecryptedApid = string.Empty;
                     Settings.Default.Save();
-                    AddIn.invalidateRibbon(null);
+                    InvalidateRibbon();
                     return;
                 }
                 
@@ -230,6 +230,11 @@ namespace TaldaTro
                 Helper.LogExceptionOnSystem(exception.ToString());
             }
 			
+        }
+
+        private static void InvalidateRibbon()
+        {
+            AddIn.invalidateRibbon(null);
         }
 
         /// <summary>

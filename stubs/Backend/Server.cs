@@ -19,7 +19,8 @@ namespace Backend
 {
     public class Server
     {
-        public class User { public string Email, Password, FullName; public bool Tfa; }
+        // A user signs in by email; shares and user lists name the user by handle (the email before '@').
+        public class User { public string Email, Password, FullName; public bool Tfa; public string Handle => Email.Split('@')[0]; }
         public class Session { public string Usid, Apid, Email; }
         public class StoredFile { public string Id, S3Key, FileName, ContentType, Owner; public byte[] Bytes; }
         public class Note
@@ -103,7 +104,7 @@ namespace Backend
                 ["fetch_uploader_meta"] = Open(meta), ["fetch_onenote_meta"] = Open(meta), ["fetch_outlook_meta"] = Open(meta), ["fetch_powerpoint_meta"] = Open(meta),
                 ["fetch_firewall_test"] = Key(FirewallTest), ["logout_account"] = Key(Logout),
                 ["get_username_with_group_details"] = Key(UsersWithGroups),
-                ["fetch_all_users"] = Key(r => Reply(Users.Select(u => new[] { "user", u.Email, u.FullName }).Concat(Groups.Keys.Select(g => new[] { "group", g, g })))),
+                ["fetch_all_users"] = Key(r => Reply(Users.Select(u => new[] { "user", u.Handle, u.FullName }).Concat(Groups.Keys.Select(g => new[] { "group", g, g })))),
                 ["notebook_data"] = Key(r => Reply(new { user_groups = Groups.Select(g => new { name = g.Key, members = g.Value }) })),
                 ["initial_loading"] = Key(r => Reply(new { other_flags = new { notebook_thesis = ThesisGroup } })),
                 ["notebook_settings"] = Key(r => Reply(new { show_pvt_companies = ShowPvtCompanies })),
@@ -306,7 +307,7 @@ namespace Backend
 
         JObject FirewallTest(Req r)
         {
-            var names = Users.ToDictionary(u => u.Email, u => u.FullName);
+            var names = Users.ToDictionary(u => u.Handle, u => u.FullName);
             foreach (var g in Groups.Keys) names[g] = g;
             return Reply(new { username = r.User, user_group_with_fullname = names, other_flags = new { notebook_rms = NotebookRms } });
         }
@@ -329,7 +330,7 @@ namespace Backend
         {
             var data = new
             {
-                user_data = Users.ToDictionary(u => u.Email, u => u.FullName.Split(' ')),
+                user_data = Users.ToDictionary(u => u.Handle, u => u.FullName.Split(' ')),
                 group_data = Groups.Keys.ToDictionary(g => g, g => new[] { g })
             };
             return Reply(data, new { status = true, result = data });
@@ -405,7 +406,7 @@ namespace Backend
             return JObject.FromObject(new { success = true, id = part.Id, s3_key = part.S3Key, filename = part.FileName, data = new { content_type = part.ContentType } });
         }
 
-        bool Visible(Note n, string user) => n.User == user || n.Allowed.Contains(user) || n.AllowedGroups.Any(g => Groups.TryGetValue(g, out var m) && m.Contains(user));
+        bool Visible(Note n, string user) => n.User == user || n.Allowed.Contains(FindUser(user)?.Handle) || n.AllowedGroups.Any(g => Groups.TryGetValue(g, out var m) && m.Contains(user));
 
         Note Find(string id, string user) => Notes.FirstOrDefault(n => n.Id == id && Visible(n, user));
 

@@ -124,15 +124,18 @@ namespace Microsoft.Office.Interop.Outlook
         }
     }
 
-    /// <summary>An attachment: keeps what is set on it. Saving is the host's work; the stand-in writes nothing.</summary>
+    /// <summary>An attachment: keeps what is set on it; SaveAsFile writes its Content, if any, as Outlook writes the file.</summary>
     public class Attachment
     {
         public string FileName { get; set; }
         public string DisplayName { get; set; }
+        public byte[] Content { get; set; }
         public PropertyAccessor PropertyAccessor { get; } = new PropertyAccessor();
 
         public void SaveAsFile(string Path)
         {
+            if (Content != null)
+                System.IO.File.WriteAllBytes(Path, Content);
         }
     }
 

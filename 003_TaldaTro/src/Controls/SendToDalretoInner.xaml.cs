@@ -43,6 +43,13 @@ namespace TaldaTro.Controls
             try
             {
                 Window win = Window.GetWindow(this);
+                // Escape first closes an open suggestion list (the view model's handlers); the
+                // window closes only when none of the three lists is showing.
+                if (e.Key == Key.Escape && !TickerResultsLB.IsVisible && !TagResultsLB.IsVisible && !ShareResultsLB.IsVisible)
+                {
+                    win.Close();
+                    e.Handled = true;
+                }
             }
             catch (Exception ex)
             {

@@ -50,7 +50,7 @@ namespace TaldaTro.Helpers
                 string userAgent = "Excel";
                 FileUploader fu = new FileUploader();
 
-                HttpWebResponse wr = FileUploader.MultipartFilePost(apiUrl, userAgent, nvc);
+                HttpWebResponse wr = fu.MultipartFilePost(apiUrl, userAgent, nvc);
 
                 if (wr.StatusCode == HttpStatusCode.OK)
                 {
@@ -144,7 +144,7 @@ namespace TaldaTro.Helpers
                 Dictionary<string, string> parameters = new Dictionary<string, string>();
                 parameters.Add("dataDict", JsonConvert.SerializeObject(ListFileToSend));
 
-                RequestsOld req = new RequestsOld(url, parameters, Helper.DecryptedUsid);
+                RequestsOld req = new RequestsOld(url, parameters, Helper.DecryptedUsid, false);
                 JObject jsonResponse = req.GetJObject();
                 var noteApiResponse = new CreateNoteForAttachmentResponse()
                 {
@@ -175,7 +175,7 @@ namespace TaldaTro.Helpers
                     { "note_id", noteId },
                     { "s3_id", s3key },
                     { "file_name", noteNewName }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
                 JObject jsonResponse = req.GetJObject();
                 bool success = ((JValue)jsonResponse["result"]).ToString() == "True";
                 return success;
@@ -220,7 +220,7 @@ namespace TaldaTro.Helpers
 
                 if (!string.IsNullOrEmpty(ticker)) parametersList.Add("tickers", JsonConvert.SerializeObject(new List<string>() { ticker }));
 
-                var req = new RequestsOld(url, parametersList, Helper.DecryptedUsid);
+                var req = new RequestsOld(url, parametersList, Helper.DecryptedUsid, false);
                 JObject jsonResponse = req.GetJObject();
                 JToken resultTag = jsonResponse["result"]["notes"];
 
@@ -335,7 +335,7 @@ namespace TaldaTro.Helpers
                     { "team_hl", "true" },
                     { "title", "" },
                     { "counter", "1" }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
                 JObject jsonResponse = req.GetJObject();
                 JToken resultTag = jsonResponse["result"];
                 // A failed status returns at once; otherwise success also needs "active" equal to
@@ -374,7 +374,7 @@ namespace TaldaTro.Helpers
                 DictFileToSend.Add("s3_id", s3key);
                 DictFileToSend.Add("note_id", noteId);
                 ListFileToSend.Add(DictFileToSend);
-                var req = new RequestsOld(url, new Dictionary<string, string>() {{ "dataDict", JsonConvert.SerializeObject(ListFileToSend) }}, Helper.DecryptedUsid);
+                var req = new RequestsOld(url, new Dictionary<string, string>() {{ "dataDict", JsonConvert.SerializeObject(ListFileToSend) }}, Helper.DecryptedUsid, false);
 
                 JObject jsonResponse = req.GetJObject();
                 var noteApiResponse = new SaveAttachmentResponse()
@@ -451,7 +451,7 @@ namespace TaldaTro.Helpers
             try
             {
                 String url = Properties.Settings.Default.user_domain + "/api/get_note_by_original_file_s3_id/";
-                var req = new RequestsOld(url, new Dictionary<string, string>() { { "s3_id", s3_id } }, Helper.DecryptedUsid);
+                var req = new RequestsOld(url, new Dictionary<string, string>() { { "s3_id", s3_id } }, Helper.DecryptedUsid, false);
                 JObject jsonResponse = req.GetJObject();
                 JToken resultTag = jsonResponse["result"];
                 // An empty result object means no note is linked to this s3 id.
@@ -481,7 +481,7 @@ namespace TaldaTro.Helpers
                 // This endpoint is reached on the domain with "user-" removed and is authenticated
                 // with the Apid key rather than the Usid key.
                 url = url.Replace("user-", "");
-                var req = new RequestsOld(url, new Dictionary<string, string>() { { "doc_ids", JsonConvert.SerializeObject(noteIds) } }, Helper.DecryptedApid);
+                var req = new RequestsOld(url, new Dictionary<string, string>() { { "doc_ids", JsonConvert.SerializeObject(noteIds) } }, Helper.DecryptedApid, false);
                 JObject jsonResponse = req.GetJObject();
                 JToken resultTag = jsonResponse["result"];
 
@@ -529,7 +529,7 @@ namespace TaldaTro.Helpers
                     { "share_user", share_user },
                     { "action", "add" },
                     { "counter", "1" }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
             }
             catch (Exception ex)
             {
@@ -547,7 +547,7 @@ namespace TaldaTro.Helpers
                     { "user_group", user_group },
                     { "action", "add" },
                     { "counter", "1" }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
             }
             catch (Exception ex)
             {
@@ -569,7 +569,7 @@ namespace TaldaTro.Helpers
                     { "action", "add" },
                     { "term", term },
                     { "counter", "1" }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
             }
             catch (Exception ex)
             {
@@ -615,7 +615,7 @@ namespace TaldaTro.Helpers
             List<string> categoryList = new List<string>();
             try
             {
-                RequestsOld req = new RequestsOld(Properties.Settings.Default.user_domain + "/api/get_all_note_type_for_user/", null, Helper.DecryptedUsid);
+                RequestsOld req = new RequestsOld(Properties.Settings.Default.user_domain + "/api/get_all_note_type_for_user/", null, Helper.DecryptedUsid, false);
                 JObject jsonResponse = req.GetJObject();
                 JArray jsonResult = (JArray)jsonResponse["result"];
                 foreach (var category in jsonResult)
@@ -646,7 +646,7 @@ namespace TaldaTro.Helpers
             List<UserEntity> retList = new List<UserEntity>();
             try
             {
-                RequestsOld req = new RequestsOld(Properties.Settings.Default.user_domain + "/api/fetch_user_companies_ticker/", null, Helper.DecryptedUsid);
+                RequestsOld req = new RequestsOld(Properties.Settings.Default.user_domain + "/api/fetch_user_companies_ticker/", null, Helper.DecryptedUsid, false);
                 JObject jsonResponse = req.GetJObject();
                 JArray jsonResult = (JArray)jsonResponse["result"];
                 // Commas in company names become spaces, since other code joins and splits these
@@ -669,7 +669,7 @@ namespace TaldaTro.Helpers
                     { "note_id", noteId },
                     { "kind", category },
                     { "counter", "1" }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
             }
             catch (Exception ex)
             {
@@ -727,7 +727,7 @@ namespace TaldaTro.Helpers
                 };
 
 
-                RequestsOld req = new RequestsOld(url, parameters, Helper.DecryptedUsid);
+                RequestsOld req = new RequestsOld(url, parameters, Helper.DecryptedUsid, false);
 
                 JObject jsonResponse = req.GetJObject();
                 var noteApiResponse = new NotesApiResponse();
@@ -809,7 +809,7 @@ namespace TaldaTro.Helpers
                     { "tag_type", tag_type },
                     { "action", "add" },
                     { "group", group }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
                 JObject jsonResponse = req.GetJObject();
                 if ((bool)jsonResponse["response"]["status"] && jsonResponse["result"] != null)
                 {
@@ -869,7 +869,7 @@ namespace TaldaTro.Helpers
                     { "pagetype", pagetype },
                     { "suggest", textBoxText },
                     { "counter", autoCompleteCounter.ToString() }
-                }, "");
+                }, "", false);
 
                 JObject jsonResponse = req.GetJObject();
                 if (jsonResponse == null) return autoCompleteheterBodyModel; //Return from here if connection activation failed and jsonResponse is null
@@ -947,7 +947,7 @@ namespace TaldaTro.Helpers
 
                 String url = Properties.Settings.Default.user_domain + "/api/notes/" + noteId + "/";
                 var dictObject = new Dictionary<string, string>() { { "tickers", JsonConvert.SerializeObject(tokenLabels) } };
-                var req = new RequestsOld(url, dictObject, Helper.DecryptedUsid);
+                var req = new RequestsOld(url, dictObject, Helper.DecryptedUsid, false);
                 JObject jsonResponse = req.GetJObject();
                 // Success means the reply carries a non-empty note id.
                 result = !string.IsNullOrEmpty(((JValue)jsonResponse["id"]).ToString());
@@ -975,7 +975,7 @@ namespace TaldaTro.Helpers
                     { "mode", "all" },
                     { "counter", "2" }
                 };
-                var req = new RequestsOld(url, parameters, Helper.DecryptedUsid);
+                var req = new RequestsOld(url, parameters, Helper.DecryptedUsid, false);
 
                 JObject jsonResponse = req.GetJObject();
                 // Reuses the notes list query only for its ticker facets; the notes themselves are

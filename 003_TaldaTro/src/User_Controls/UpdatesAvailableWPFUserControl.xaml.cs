@@ -48,6 +48,8 @@ namespace TaldaTro.User_Controls
             InitializeComponent();
             // Bindings in the XAML resolve against this control's own properties.
             this.DataContext = this;
+            // The hyperlink opens the folder the update is downloaded to (Helper.DownloadNewOneNotePlugin).
+            LinkMessageTextBlock.Text = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "\\TaldaTro";
         }
 
         /// <summary>
@@ -84,8 +86,7 @@ namespace TaldaTro.User_Controls
         /// </summary>
         private void hyperlink_Click(object sender, RoutedEventArgs e)
         {
-            // The link target comes from a hidden TextBlock, not the Hyperlink itself. An empty
-            // text opens explorer at its default location.
+            // The link target comes from a hidden TextBlock, not the Hyperlink itself.
             Process.Start("explorer.exe", LinkMessageTextBlock.Text);
             CloseCurrentWindow(sender);
         }

@@ -29,9 +29,9 @@ namespace TaldaTro.Windows
             ribbon = dalretoRibbon;
             Closed += MailStatusWindow_Closed;
             PreviewKeyDown += MailStatusWindow_PreviewKeyDown;
-            // The button reads Retry when any entry has left the Waiting state. A null, empty or
-            // all-waiting list gives OK.
-            if(ribbon.SendStatusList!=null && ribbon.SendStatusList.Any(ss=>ss.Progress != OfficeCommon.OfficeConstants.UploadStatus.Waiting.ToString()))
+            // The button reads Retry when any entry has Failed. A null or empty list, or one
+            // with no failure, gives OK.
+            if(ribbon.SendStatusList!=null && ribbon.SendStatusList.Any(ss=>ss.Progress == OfficeCommon.OfficeConstants.UploadStatus.Failed.ToString()))
                 OkRetryButton.Content = "Retry";
             else
                 OkRetryButton.Content = "OK";
@@ -55,7 +55,8 @@ namespace TaldaTro.Windows
             // Persists the ribbon's hide preference so it is kept across sessions.
             Settings.Default.hideMailStatusWindow = this.ribbon.HideMailStatusWindow;
             Settings.Default.Save();
-
+            // Ends Dispatcher.Run on the window's own thread (AddIn.OpenSyncClickWindow).
+            Dispatcher.InvokeShutdown();
         }
         #region INotifyPropertyChanged
         public event PropertyChangedEventHandler PropertyChanged;

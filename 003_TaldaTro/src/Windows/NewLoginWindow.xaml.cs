@@ -221,11 +221,11 @@ namespace TaldaTro.Windows
 
                 RequestsOld login_2Request = new RequestsOld(two_factor_validation_url, formData, "", false, false);
 
-                // Timeout is tested first, so a request that both timed out and raised a web
-                // exception shows the connection message.
-                if (login_2Request.isTimeOut || login_2Request.webException)
+                // Timeout and noInternet are tested first, so a request that both timed out and
+                // raised a web exception shows the connection message.
+                if (login_2Request.isTimeOut || login_2Request.webException || login_2Request.noInternet)
                 {
-                    if (login_2Request.isTimeOut)
+                    if (login_2Request.isTimeOut || login_2Request.noInternet)
                     {
                         this.Dispatcher.Invoke((Action)(() =>
                         {
@@ -619,6 +619,8 @@ namespace TaldaTro.Windows
                 domain = "";
                 login_Request = null;
                 fetch_firewall_test_Request = null;
+                // Ends Dispatcher.Run on the window's own thread (AddIn.ShowLoginForm).
+                Dispatcher.InvokeShutdown();
             }
             catch (Exception ex)
             {
