@@ -119,7 +119,7 @@ namespace JalleDex
                 isProxyAuthError = Helper.testStatusCode == (int)HttpStatusCode.ProxyAuthenticationRequired;
                 if (isProxyAuthError)
                 {
-                    System.Windows.MessageBox.Show("Invalid Proxy Credentials", " Dalreto", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
+                    ShowInvalidProxyCredentials();
                     return null;
                 }
 
@@ -139,6 +139,11 @@ namespace JalleDex
                 LogExceptionOnSystem(ex.ToString());
                 return null;
             }
+        }
+
+        private static void ShowInvalidProxyCredentials()
+        {
+            System.Windows.MessageBox.Show("Invalid Proxy Credentials", " Dalreto", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Hand);
         }
 
         private static HttpClientHandler GetAutoHttpClienthandler()
@@ -239,7 +244,7 @@ namespace JalleDex
             {
                 var requestDict = new Dictionary<string, string> { { "redirect", "False" } };
                 var req = new RequestsOld(Properties.Settings.Default.user_domain + "/api/logout_account/",
-                                requestDict, Helper.DecryptedUsid, respectApiLimit: false, secure: false);
+                                requestDict, Helper.DecryptedUsid, false, false);
             }
 
             ribbon.UserGroupData = null;
@@ -417,7 +422,7 @@ namespace JalleDex
                 if (powerPointMeta != null && !Helper.IsRestartRequired)
                 {
                     if (powerPointMeta.IsNewestVersion)
-                        Properties.Settings.Default.isNewVersionAvailable = false;
+                        ribbon.IsNewVersionAvailable = false;
 
 
                     if (!powerPointMeta.IsNewestVersion)
@@ -645,7 +650,7 @@ namespace JalleDex
             try
             {
 
-                var requestObj = new RequestsOld("fetch_powerpoint_meta", null, "", respectApiLimit: true, secure: false);
+                var requestObj = new RequestsOld("fetch_powerpoint_meta", null, "", true, false);
                 if (Helper.httpClient == null)
                     return null;
                 JObject jobject = requestObj.GetJObject();
@@ -797,29 +802,6 @@ namespace JalleDex
                     if (!string.IsNullOrEmpty(noteShareSettings))
                         userEmailList = noteShareSettings.Replace("@", "").Split(',').ToList();
 
-                    try
-                    {
-                        if (noteHtmlResponse != null)
-                        {
-                            foreach (var existingUser in noteHtmlResponse.jobject["result"]["allowed"].Values())
-                            {
-                                string existingUserName = existingUser.ToString();
-                                if (sharedUserAndGroupList.Any(t => t.ToUpper() == existingUserName.ToUpper()))
-                                    noteTickerList.Remove(existingUserName);
-                            }
-                            foreach (var existingUserGroup in noteHtmlResponse.jobject["result"]["allowed_groups"].Values())
-                            {
-                                string existingUserGroupName = existingUserGroup.ToString();
-                                if (sharedUserAndGroupList.Any(t => t.ToUpper() == existingUserGroupName.ToUpper()))
-                                    noteTickerList.Remove(existingUserGroupName);
-                            }
-                        }
-                    }
-                    catch (Exception ex)
-                    {
-                        Helper.LogExceptionOnSystem(ex.ToString());
-                    }
-
                     if (userEmailList != null)
                     {
                         foreach (var nameOrEmail in userEmailList)
@@ -829,6 +811,28 @@ namespace JalleDex
                             else
                                 sharedUserAndGroupList.Add(nameOrEmail);
                         }
+                    }
+
+                    // Users and groups the note is already shared with are not shared again.
+                    try
+                    {
+                        if (noteHtmlResponse != null)
+                        {
+                            foreach (var existingUser in noteHtmlResponse.jobject["result"]["allowed"].Values())
+                            {
+                                string existingUserName = existingUser.ToString();
+                                sharedUserAndGroupList.RemoveAll(t => t.ToUpper() == existingUserName.ToUpper());
+                            }
+                            foreach (var existingUserGroup in noteHtmlResponse.jobject["result"]["allowed_groups"].Values())
+                            {
+                                string existingUserGroupName = existingUserGroup.ToString();
+                                userGroupNameList.RemoveAll(t => t.ToUpper() == existingUserGroupName.ToUpper());
+                            }
+                        }
+                    }
+                    catch (Exception ex)
+                    {
+                        Helper.LogExceptionOnSystem(ex.ToString());
                     }
 
                     if (userGroupNameList != null)

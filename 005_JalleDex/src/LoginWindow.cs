@@ -217,7 +217,7 @@ namespace JalleDex
 					{"email",email},
 					{"otp",otp},
 					{"ff",(string)ff }
-				}, "");
+				}, "", false);
 
 				// A timeout is reported first; otherwise a web error gets the server message.
 				if (login_2Request.isTimeOut || login_2Request.webException)
@@ -255,7 +255,7 @@ namespace JalleDex
 					// The session key goes both in the apikey query and as the request's third
 					// argument.
 					var temp_link = domain + "/api/fetch_firewall_test/?apikey=" + usid;
-					fetch_firewall_test_Request = new RequestsOld(temp_link, null, usid);
+					fetch_firewall_test_Request = new RequestsOld(temp_link, null, usid, false);
 					HandleLogin(fetch_firewall_test_Request, apid, usid);
 				}
 				else
@@ -374,7 +374,7 @@ namespace JalleDex
 					Settings.Default.Save();
 
 					var temp_link = ssoBrowserWindow.domain + "/api/fetch_firewall_test/?apikey=" + ssoBrowserWindow.usid;
-					fetch_firewall_test_Request = new RequestsOld(temp_link, null, ssoBrowserWindow.usid);
+					fetch_firewall_test_Request = new RequestsOld(temp_link, null, ssoBrowserWindow.usid, false);
 
 					JObject temp = fetch_firewall_test_Request.GetJObject();
 					HandleLogin(fetch_firewall_test_Request, ssoBrowserWindow.apid, ssoBrowserWindow.usid);
@@ -407,7 +407,7 @@ namespace JalleDex
 			{
 				{"email",email },
 				{"excel","app" }
-			});
+			}, "", false);
 
 
 			if (login_Request.isTimeOut || login_Request.webException || login_Request.noInternet)
@@ -455,7 +455,7 @@ namespace JalleDex
 					{
 						{"email",email },
 						{"password",pwd}
-					});
+					}, "", false);
 
 				if (login_Request.isTimeOut || login_Request.webException || login_Request.noInternet)
 				{
@@ -503,7 +503,7 @@ namespace JalleDex
 							string apid = (string)temp["response"]["apid"];
 
 							link = domain + "/api/fetch_firewall_test/?apikey=" + usid;
-							fetch_firewall_test_Request = new RequestsOld(link, null, usid);
+							fetch_firewall_test_Request = new RequestsOld(link, null, usid, false);
 							HandleLogin(fetch_firewall_test_Request, apid, usid);
 						}
 

@@ -609,9 +609,10 @@ namespace JalleDex
                             NoteToSendInfoBase existingUploadItem = AllUploadsListFromFile.FirstOrDefault(au => au.NoteToSendInfoID == uploadItem.NoteToSendInfoID);
                             if (existingUploadItem != null)
                             {
-                                // An entry already on file is set to status 0, whatever the status
-                                // of the in-memory item. No other fields are updated.
-                                existingUploadItem.Progress = ((OfficeConstants.UploadStatus)0).ToString();
+                                // An entry already on file takes the status and reason of the
+                                // in-memory item. No other fields are updated.
+                                existingUploadItem.Progress = uploadItem.Progress;
+                                existingUploadItem.FailureReason = uploadItem.FailureReason;
                             }
                             else
                             {
@@ -702,20 +703,19 @@ namespace JalleDex
                     if (File.Exists(Dir))
                     {
                         string content = File.ReadAllText(Dir);
-                        // This replaces the in-memory list with the file contents before the ids
-                        // are removed. Items that were only in memory are dropped from
-                        // AllUploadsList.
-                        AllUploadsList = JsonConvert.DeserializeObject<List<NoteToSendInfoBase>>(content);
-                        if (AllUploadsList != null && AllUploadsList.Any())
+                        // The ids are removed from the file's own list; AllUploadsList was
+                        // already cleared by the caller.
+                        List<NoteToSendInfoBase> uploadsFromFile = JsonConvert.DeserializeObject<List<NoteToSendInfoBase>>(content);
+                        if (uploadsFromFile != null && uploadsFromFile.Any())
                         {
                             foreach (string id in LogsToClear)
                             {
-                                var itemToRemove = AllUploadsList.FirstOrDefault(au => au.NoteToSendInfoID == id);
+                                var itemToRemove = uploadsFromFile.FirstOrDefault(au => au.NoteToSendInfoID == id);
                                 if (itemToRemove != null)
-                                    AllUploadsList.Remove(itemToRemove);
+                                    uploadsFromFile.Remove(itemToRemove);
                             }
                         }
-                        File.WriteAllText(Dir, JsonConvert.SerializeObject(AllUploadsList));
+                        File.WriteAllText(Dir, JsonConvert.SerializeObject(uploadsFromFile));
                     }
                 }
             }
@@ -1050,7 +1050,7 @@ namespace JalleDex
                 MessageBoxResult result = System.Windows.MessageBox.Show("Do you want to force update the plugin.", "Force Update", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 // The download runs on this thread, and the wait window stays open until it
                 // returns.
-                if (result == MessageBoxResult.Yes) { PleaseWaitWindow pw = new PleaseWaitWindow(); pw.Show(); Helper.DownloadNewPowerPointPlugin("", update_args_has_forceupdate: true); pw.Close(); }
+                if (result == MessageBoxResult.Yes) { PleaseWaitCommonWindow pw = new PleaseWaitCommonWindow(); pw.Show(); Helper.DownloadNewPowerPointPlugin("", fromForceUpdate: true); pw.Close(); }
             }
             catch (Exception ex)
             {
@@ -1185,7 +1185,7 @@ namespace JalleDex
             {
                 string url = Properties.Settings.Default.user_domain + "/user/get_username_with_group_details/?apikey = " + Helper.DecryptedUsid;
                 Dictionary<string, string> myParameters = new Dictionary<string, string>();
-                RequestsOld rq = new RequestsOld(url, myParameters, Helper.DecryptedUsid);
+                RequestsOld rq = new RequestsOld(url, myParameters, Helper.DecryptedUsid, false);
                 JObject recd_json = rq.GetJObject();
                 if (recd_json != null && recd_json["result"] != null)
                 {
@@ -1230,7 +1230,7 @@ namespace JalleDex
             {
                 string url = Properties.Settings.Default.user_domain + "/api/get_all_tags/";
                 Dictionary<string, string> myParameters = new Dictionary<string, string>();
-                RequestsOld rq = new RequestsOld(url, myParameters, Helper.DecryptedUsid);
+                RequestsOld rq = new RequestsOld(url, myParameters, Helper.DecryptedUsid, false);
                 JObject recd_json = rq.GetJObject(); ;
                 if (recd_json != null && recd_json["result"] != null && recd_json["result"]["tags"] != null)
                 {

@@ -231,7 +231,7 @@ namespace JalleDex
                     Settings.Default.apid = "";
                     Helper.DecryptedApid = String.Empty;
                     Settings.Default.Save();
-                    PowerPointRibbon.invalidateRibbon(null);
+                    InvalidateRibbon();
                     return;
                 }
             }
@@ -240,6 +240,11 @@ namespace JalleDex
                 string debugString = Helper.GetDebugString(this.url, this.parameters);
                 Helper.LogExceptionOnSystem(e.ToString(), debugString);
             }
+        }
+
+        private static void InvalidateRibbon()
+        {
+            PowerPointRibbon.invalidateRibbon(null);
         }
 
         /// <summary>

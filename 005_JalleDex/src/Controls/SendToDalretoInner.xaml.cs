@@ -1,4 +1,3 @@
-using Microsoft.Office.Interop.PowerPoint;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using OfficeCommon.Models;

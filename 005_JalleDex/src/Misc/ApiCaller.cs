@@ -945,10 +945,8 @@ namespace JalleDex.Misc
                 {
                     foreach (var userCompanyTicker in Helper.UserEntityData)
                     {
-                        // textBoxText is compared as given against upper-cased values, so a
-                        // lower-case query never matches here; duplicates of server rows are not
-                        // removed.
-                        if(userCompanyTicker.Ticker.ToUpper().Contains(textBoxText) || userCompanyTicker.CompanyName.ToUpper().Contains(textBoxText))
+                        // Duplicates of server rows are not removed.
+                        if(userCompanyTicker.Ticker.ToUpper().Contains(textBoxText.ToUpper()) || userCompanyTicker.CompanyName.ToUpper().Contains(textBoxText.ToUpper()))
                         {
                             tickerMatchNames.Add(new TickerInfo
                             {
@@ -1144,9 +1142,8 @@ namespace JalleDex.Misc
                 {
                     foreach (var userCompanyTicker in Helper.UserEntityData)
                     {
-                        // Matching is case-sensitive on the query side: ticker and name are
-                        // upper-cased, the query is not, so only upper-case input can match.
-                        if (userCompanyTicker.Ticker.ToUpper().Contains(textBoxText) || userCompanyTicker.CompanyName.ToUpper().Contains(textBoxText))
+                        // Ticker, name and query are all upper-cased, so matching ignores case.
+                        if (userCompanyTicker.Ticker.ToUpper().Contains(textBoxText.ToUpper()) || userCompanyTicker.CompanyName.ToUpper().Contains(textBoxText.ToUpper()))
                         {
                             tickerMatchNames.Add(new TickerInfo
                             {

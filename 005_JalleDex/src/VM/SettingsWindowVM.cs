@@ -1,4 +1,3 @@
-using Microsoft.Office.Tools.Ribbon;
 using Newtonsoft.Json;
 using OfficeCommon.Misc;
 using JalleDex.Windows;

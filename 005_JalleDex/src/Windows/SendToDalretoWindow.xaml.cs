@@ -39,6 +39,11 @@ namespace JalleDex.Windows
             }
         }
 
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
         private void FieldSuggestionDG_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
             // A double-click on a header or empty area leaves no Attachment selected, so the null

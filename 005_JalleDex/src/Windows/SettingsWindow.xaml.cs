@@ -49,9 +49,6 @@ namespace JalleDex.Windows
             {
                 InitializeComponent();
 
-                // Set Data Context.
-                DataContext = this;
-
                 ribbon = outlookRibbon;
                 SettingsWindowViewModel = new SettingsWindowVM(ribbon);
                 SettingsWindowViewModel.SetControl(this);
@@ -83,6 +80,10 @@ namespace JalleDex.Windows
                 // User entity data is fetched once, only if it is not loaded yet.
                 if (Helper.UserEntityData == null)
                     ribbon.GetUserEntityData();
+
+                // Set Data Context, after the view model and proxy fields above, which raise no
+                // change notice.
+                DataContext = this;
             }
             catch (Exception ex) { Helper.LogExceptionOnSystem(ex.ToString()); }
         }
@@ -752,11 +753,6 @@ namespace JalleDex.Windows
             {
                 if (radioButtonManualProxy.IsChecked == true)
                 {
-                    Properties.Settings.Default.ProxyIP = ManualProxyIP.ToString();
-                    Properties.Settings.Default.ProxyPort = ManualProxyPort.ToString();
-                    Properties.Settings.Default.IsManualProxyMode = true;
-                    Properties.Settings.Default.Save();
-
                     // The integer check runs only on a non-empty port. An empty port is caught by
                     // the emptiness check below.
                     if (!string.IsNullOrEmpty(textBoxPortManual.Text))
@@ -775,6 +771,12 @@ namespace JalleDex.Windows
                         MessageBox.Show("IP or Port cannot be empty.", " Dalreto", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         return;
                     }
+
+                    // Saved only once the port is known to be an integer.
+                    Properties.Settings.Default.ProxyIP = ManualProxyIP.ToString();
+                    Properties.Settings.Default.ProxyPort = ManualProxyPort.ToString();
+                    Properties.Settings.Default.IsManualProxyMode = true;
+                    Properties.Settings.Default.Save();
 
                     // The manual address and port are joined into one proxy URI for the test
                     // request.
@@ -822,12 +824,7 @@ namespace JalleDex.Windows
 
                 Helper.httpClient = null;
 
-                // The window is closed through the Windows Forms form that owns its handle, not
-                // through Window.Close. Any failure here is logged by the catch.
-                var source = (HwndSource)PresentationSource.FromVisual(sender as Button);
-                var control = System.Windows.Forms.Control.FromChildHandle(source.Handle);
-                var form = control.FindForm();
-                form.Close();
+                Close();
 
             }
             catch (Exception ex) { Helper.LogExceptionOnSystem(ex.ToString()); }

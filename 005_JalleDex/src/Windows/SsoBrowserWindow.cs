@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Runtime.InteropServices;
 using System.Net;
-using JalleDex.Utilities;
 
 namespace JalleDex.Windows
 {
