@@ -31,6 +31,10 @@ namespace GalmeLix
         private static bool ErrorDuringUpdate = false;
         public static String[] tickers = null;
         public static OutlookRibbon ribbon = null;
+        /// <summary>
+        /// Outlook's UI thread dispatcher, set by ThisAddIn at start-up; pool threads reach the UI through it.
+        /// </summary>
+        public static Dispatcher UiDispatcher = null;
         public static String apiKey = null;
         public static String encryptKey = "KEY-PLACEHOLDER1";
         public static bool IsRestartRequired = false;
@@ -759,7 +763,7 @@ namespace GalmeLix
             {
                 DalretoOutlookMeta dalretoOutlookMeta = FetchOutlookMeta();
                 if (!dalretoOutlookMeta.IsNewestVersion)
-                    Dispatcher.CurrentDispatcher.Invoke(() =>
+                    UiDispatcher.Invoke(() =>
                     {
                         Helper.ribbon.IsNewVersionAvailable = true;
                     });
@@ -917,15 +921,13 @@ namespace GalmeLix
                             foreach (JToken l in data.jobject["result"]["allowed"].Values())
                             {
                                 string existingUser = l.ToString();
-                                if (existingUserGroups.Any(t => t.ToUpper() == existingUser.ToUpper()))
-                                    newTickers.Remove(existingUser);
+                                newUserGroups.RemoveAll(t => t.ToUpper() == existingUser.ToUpper());
                             }
                             //existing user groups
                             foreach (JToken l in data.jobject["result"]["allowed_groups"].Values())
                             {
                                 string existingUserGroup = l.ToString();
-                                if (existingUserGroups.Any(t => t.ToUpper() == existingUserGroup.ToUpper()))
-                                    newTickers.Remove(existingUserGroup);
+                                newUserGroups.RemoveAll(t => t.ToUpper() == (existingUserGroup + "(Group)").ToUpper());
                             }
                         }
                     }

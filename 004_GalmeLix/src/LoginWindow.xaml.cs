@@ -178,7 +178,7 @@ namespace GalmeLix
                     {"email",email},
                     {"otp",otp },
                     {"ff",_ff }
-                });
+                }, "", false);
 
                 if (login_2Request.isTimeOut || login_2Request.webException)
                 {
@@ -213,7 +213,7 @@ namespace GalmeLix
                     String usid = (string)result["response"]["usid"];
                     String apid = (string)result["response"]["apid"];
                     _url = domain + "/api/fetch_firewall_test/?apikey=" + usid;
-                    fetch_firewall_test_Request = new RequestsOld(_url, null, usid);
+                    fetch_firewall_test_Request = new RequestsOld(_url, null, usid, false);
 
                     handleLogin(fetch_firewall_test_Request, apid, usid);
                 }
@@ -328,7 +328,7 @@ namespace GalmeLix
                     Settings.Default.Save();
 
                     string _url = ssoBrowserWindow.domain + "/api/fetch_firewall_test/?apikey=" + ssoBrowserWindow.usid;
-                    fetch_firewall_test_Request = new RequestsOld(_url, null, ssoBrowserWindow.usid);
+                    fetch_firewall_test_Request = new RequestsOld(_url, null, ssoBrowserWindow.usid, false);
                     JObject result = fetch_firewall_test_Request.GetJObject();
                     handleLogin(fetch_firewall_test_Request, ssoBrowserWindow.apid, ssoBrowserWindow.usid);
                 }
@@ -343,7 +343,28 @@ namespace GalmeLix
         RequestsOld login_Request;
         RequestsOld fetch_firewall_test_Request;
 
+        /// <summary>
+        /// Runs on a pool thread: an unexpected reply is logged and the window made usable again.
+        /// </summary>
         void FirstFactorCheck(object stateInfo)
+        {
+            try
+            {
+                CheckFirstFactor();
+            }
+            catch (Exception ex)
+            {
+                Helper.LogExceptionOnSystem(ex.ToString());
+                this.Dispatcher.Invoke((Action)(() =>
+                {
+                    MessageBox.Show("Some error occurred", " Dalreto", MessageBoxButton.OK, MessageBoxImage.Error);
+                    LoginStatusText = "";
+                    IsLoggingIn = false;
+                }));
+            }
+        }
+
+        void CheckFirstFactor()
         {
             string email = "";
             string pwd = "";
@@ -356,7 +377,7 @@ namespace GalmeLix
             login_Request = new RequestsOld(OfficeConstants.checkDomainUrl, new Dictionary<string, string> {
                     { "email", email },
                     { "excel", "app" }
-                });
+                }, "", false);
             
             // A timeout and no connection show the same message. Any other web failure gets a
             // generic one. In both cases the busy state is cleared.
@@ -384,7 +405,16 @@ namespace GalmeLix
             }
 
             JObject result = login_Request.GetJObject();
-            if (result == null) return;
+            if (result == null)
+            {
+                this.Dispatcher.Invoke((Action)(() =>
+                {
+                    MessageBox.Show("Some error occurred", " Dalreto", MessageBoxButton.OK, MessageBoxImage.Error);
+                    LoginStatusText = "";
+                    IsLoggingIn = false;
+                }));
+                return;
+            }
             domain = (string)result["domain"];
             domain = "https://user-" + domain;
             Settings.Default.user_domain = domain;
@@ -395,7 +425,7 @@ namespace GalmeLix
                 {
                     {"email",email},
                     {"password",pwd }
-                });
+                }, "", false);
 
             if (login_Request.isTimeOut || login_Request.webException || login_Request.noInternet)
             {
@@ -443,7 +473,7 @@ namespace GalmeLix
                     String usid = (string)obj["response"]["usid"];
                     String apid = (string)obj["response"]["apid"];
                     _url = domain + "/api/fetch_firewall_test/?apikey=" + usid;
-                    fetch_firewall_test_Request = new RequestsOld(_url, null, usid);
+                    fetch_firewall_test_Request = new RequestsOld(_url, null, usid, false);
                     handleLogin(fetch_firewall_test_Request, apid, usid);
                 }
             }

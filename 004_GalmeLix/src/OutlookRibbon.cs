@@ -32,7 +32,7 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using Application = Microsoft.Office.Interop.Outlook.Application;
 using Exception = System.Exception;
-using Contact = Microsoft.Office.Interop.Outlook.Contact;
+using NoteToSendInfoBase = GalmeLix.VM.NoteToSendInfoBase;
 using Point = System.Drawing.Point;
 using Font = System.Drawing.Font;
 using Window = System.Windows.Window;
@@ -360,9 +360,10 @@ namespace GalmeLix
                     // throws and the catch logs it.
                     Microsoft.Office.Interop.Outlook.MailItem mail = Item as Microsoft.Office.Interop.Outlook.MailItem;
                     autoSendMailItem = GetLocalCopyOnDisk(mail);
+                    autoNoteToSendInfoID = 0;
                     // The view model is created with false, the automatic path. The mail copy
                     // reaches it through autoSendMailItem rather than as an argument.
-                    SendToDalretoVM obj = new SendToDalretoVM(this, false);
+                    sendToDalretoVM = new SendToDalretoVM(this, false);
                 }
             }
             catch(Exception wex)
@@ -432,7 +433,7 @@ namespace GalmeLix
             OKCmd = new DelegateCommand(OKClick);
             CreateNewTagCmd = new DelegateCommand(CreateNewTagClick);
             // SendStatusList was just set to an empty list, so the button always starts as "OK".
-            RetryButtonText = (SendStatusList != null && SendStatusList.Any(ss => ss.Progress != OfficeConstants.UploadStatus.Complete.ToString())) ? "Retry" : "OK";
+            RetryButtonText = (SendStatusList != null && SendStatusList.Any(ss => ss.Progress != OfficeConstants.UploadStatus.Completed.ToString())) ? "Retry" : "OK";
         }
         public void OKClick()
         {
@@ -454,7 +455,7 @@ namespace GalmeLix
                 {
                     // ToList takes a snapshot first, so removing from AllUploadsList does not
                     // change the sequence being enumerated.
-                    List<NoteToSendInfo> completedItems = AllUploadsList.Where(sst => sst.Progress == OfficeConstants.UploadStatus.Complete.ToString()).ToList();
+                    List<NoteToSendInfo> completedItems = AllUploadsList.Where(sst => sst.Progress == OfficeConstants.UploadStatus.Completed.ToString()).ToList();
                     foreach (var tobeRemovedItem in completedItems)
                         AllUploadsList.Remove(tobeRemovedItem);
                     RefreshMailStatusDatagrid();
@@ -541,7 +542,7 @@ namespace GalmeLix
             bool tobeClosed = !bool.Parse(dont_close_window.ToString());
             if (SendStatusList != null && SendStatusList.Any())
             {
-                var completedItems = SendStatusList.Where(sst => sst.Progress == OfficeConstants.UploadStatus.Complete.ToString()).ToList();
+                var completedItems = SendStatusList.Where(sst => sst.Progress == OfficeConstants.UploadStatus.Completed.ToString()).ToList();
                 foreach (var tobeRemovedItem in completedItems)
                 {
                     SendStatusList.Remove(tobeRemovedItem);
@@ -588,7 +589,7 @@ namespace GalmeLix
                         SavedNoteInfoList = new List<NoteToSendInfoBase>();
                     if (FailedItemList != null)
                         foreach (var fi in FailedItemList)
-                            if (fi.FailureReason == "NoInternet" && fi.Progress != OfficeCommon.OfficeConstants.UploadStatus.Complete.ToString() && !(SavedNoteInfoList.Any(fni => fni.MailItemWrapperId == fi.MailItemWrapperId)))
+                            if (fi.FailureReason == "NoInternet" && fi.Progress != OfficeCommon.OfficeConstants.UploadStatus.Completed.ToString() && !(SavedNoteInfoList.Any(fni => fni.MailItemWrapperId == fi.MailItemWrapperId)))
                             {
                                 SavedNoteInfoList.Add(new NoteToSendInfoBase()
                                 {
@@ -611,7 +612,7 @@ namespace GalmeLix
                             }
                     if (ThesisFailedItemsList != null)
                         foreach (var fi in ThesisFailedItemsList)
-                            if (fi.FailureReason == "NoInternet" && fi.Progress != OfficeCommon.OfficeConstants.UploadStatus.Complete.ToString() && !(SavedNoteInfoList.Any(fni => fni.MailItemWrapperId == fi.MailItemWrapperId)))
+                            if (fi.FailureReason == "NoInternet" && fi.Progress != OfficeCommon.OfficeConstants.UploadStatus.Completed.ToString() && !(SavedNoteInfoList.Any(fni => fni.MailItemWrapperId == fi.MailItemWrapperId)))
                             {
                                 SavedNoteInfoList.Add(new NoteToSendInfoBase()
                                 {
@@ -676,7 +677,7 @@ namespace GalmeLix
                     // Offline failures are left to SaveFailedNotesToDisc, and pending or running
                     // uploads are not saved at all.
                     foreach (var nts in AllUploadsList)
-                        if (nts.Progress == OfficeConstants.UploadStatus.Complete.ToString()
+                        if (nts.Progress == OfficeConstants.UploadStatus.Completed.ToString()
                             || (nts.Progress == OfficeConstants.UploadStatus.Failed.ToString() && nts.FailureReason != "NoInternet"))
                         {
                             uploadInfoList.Add(new NoteToSendInfoBase()
@@ -695,7 +696,8 @@ namespace GalmeLix
                                 TagIds = nts.TagIds,
                                 Category = nts.Category,
                                 ShareSettings = nts.ShareSettings,
-                                TimeStamp = nts.TimeStamp
+                                TimeStamp = nts.TimeStamp,
+                                MailDateUtcISO = nts.MailDateUtcISO
                             });
                         }
                     if (uploadInfoList.Count > 0)
@@ -735,9 +737,10 @@ namespace GalmeLix
                         foreach (var nts in SavedNoteInfoList)
                         {
                             // Every saved entry that is not a thesis upload is retried as a
-                            // company upload, whatever type it was saved with.
-                            if (nts.UploadType != OfficeData.uploadTypeDict[OfficeConstants.UploadType.Thesis.ToString()])
-                                nts.UploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.Company.ToString()];
+                            // note upload, whatever type it was saved with.
+                            if (nts.UploadType != OfficeData.uploadTypeDict[OfficeConstants.UploadType.ThesisBlock.ToString()]
+                                && nts.UploadType != OfficeData.uploadTypeDict[OfficeConstants.UploadType.ThesisPublish.ToString()])
+                                nts.UploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.Note.ToString()];
                         }
                     }
                 }
@@ -825,8 +828,7 @@ namespace GalmeLix
                 if (entryIDQueue == null)
                     entryIDQueue = new List<KeyValuePair<string, int>>();
                 NameSpace outlookNs = Globals.ThisAddIn.Application.GetNamespace("MAPI");
-                if (Helper.OutlookFoldersList == null)
-                    Helper.OutlookFoldersList = new List<MAPIFolder>();
+                Helper.OutlookFoldersList = new List<MAPIFolder>();
                 // Every top-level folder in the MAPI namespace is passed to
                 // Helper.GetOutlookFolders before any mail is looked up by entry ID below.
                 foreach (MAPIFolder folder in outlookNs.Folders)
@@ -834,25 +836,37 @@ namespace GalmeLix
                 for (int i = SavedNoteInfoList.Count - 1; i >= 0; i--)
                 {
                     var sni = SavedNoteInfoList[i];
-                    var mailItem = Helper.GetOutlookMailItem(sni.OriginalMailEntryId);
-                    // These fields are set before a view model is created with this instance, so
-                    // at that moment they must describe the current entry.
-                    IsSingleMail = true;
-                    autoSendMailItem = GetLocalCopyOnDisk(mailItem);
-                    autoSendMailItem.MailItemWrapperId = sni.MailItemWrapperId;
-                    autoNoteToSendInfoID = sni.NoteToSendInfoID;
                     // A pair of MailItemWrapperId and NoteToSendInfoID already in entryIDQueue was
                     // queued by an earlier pass and is skipped. An entry whose Progress is
-                    // Complete is skipped too.
-                    if (entryIDQueue.Any(ss => ss.Key == sni.MailItemWrapperId && ss.Value == sni.NoteToSendInfoID) || sni.Progress == OfficeCommon.OfficeConstants.UploadStatus.Complete.ToString())
+                    // Completed is skipped too.
+                    if (entryIDQueue.Any(ss => ss.Key == sni.MailItemWrapperId && ss.Value == sni.NoteToSendInfoID) || sni.Progress == OfficeCommon.OfficeConstants.UploadStatus.Completed.ToString())
                         continue;
-                    entryIDQueue.Add(new KeyValuePair<string, int>(sni.MailItemWrapperId, sni.NoteToSendInfoID));//avoiding uploading mail that are already being uploaded
-                    // A non-null ThesisId sends the entry through the thesis upload; every other
-                    // entry goes through the note upload.
-                    if (sni.ThesisId != null)
-                        new SendToThesisVM(this, false, sni);
-                    else
-                        new SendToDalretoVM(this, false);
+                    try
+                    {
+                        var mailItem = Helper.GetOutlookMailItem(sni.OriginalMailEntryId);
+                        // A mail deleted since the failure is skipped.
+                        if (mailItem == null)
+                            continue;
+                        // These fields are set before a view model is created with this instance, so
+                        // at that moment they must describe the current entry.
+                        IsSingleMail = true;
+                        autoSendMailItem = GetLocalCopyOnDisk(mailItem);
+                        autoSendMailItem.MailItemWrapperId = sni.MailItemWrapperId;
+                        autoNoteToSendInfoID = sni.NoteToSendInfoID;
+                        entryIDQueue.Add(new KeyValuePair<string, int>(sni.MailItemWrapperId, sni.NoteToSendInfoID));//avoiding uploading mail that are already being uploaded
+                        // A non-null ThesisId sends the entry through the thesis upload; every other
+                        // entry goes through the note upload.
+                        if (sni.ThesisId != null)
+                            sendToThesisVM = new SendToThesisVM(this, false, sni);
+                        else
+                            sendToDalretoVM = new SendToDalretoVM(this, false, sni);
+                        autoNoteToSendInfoID = 0;
+                    }
+                    catch (Exception se)
+                    {
+                        autoNoteToSendInfoID = 0;
+                        Helper.LogExceptionOnSystem(se.ToString());
+                    }
                 }
             }
         }
@@ -968,6 +982,12 @@ namespace GalmeLix
         }
         public void OnSyncClick(IRibbonControl control=null)
         {
+            // Upload workers call this from pool threads; windows are made on the UI thread.
+            if (!Helper.UiDispatcher.CheckAccess())
+            {
+                Helper.UiDispatcher.Invoke(() => OnSyncClick(control));
+                return;
+            }
             try
             {
                 // A null or already closed window makes these calls throw, and the catch then
@@ -1128,7 +1148,8 @@ namespace GalmeLix
             MailItemWrapper mailWrapper = new MailItemWrapper()
             {
                 MailItem = mailItem2,
-                MailItemEntryId = mailItem1.EntryID
+                MailItemEntryId = mailItem1.EntryID,
+                MailFileDiskLocation = mailFile
             };
             // CreationTime is converted to UTC and formatted as yyyy-MM-ddTHH:mm:ss, with no
             // offset and no fractional seconds.
@@ -1269,7 +1290,7 @@ namespace GalmeLix
                                     // downloaded, newer version available, or up to date.
                                     if (dalretoOutlookMeta.IsNewestVersion && Helper.IsRestartRequired)
                                     {
-                                        updatesAvailableWPFUserControl.UpdateMsgSelector = (int)OfficeConstants.UpdateMessageSelector.UpdateDownloadedMessage;
+                                        updatesAvailableWPFUserControl.UpdateMsgSelector = (int)OfficeConstants.UpdateMessageTypes.RestartExcel;
 
                                     }
                                     else
@@ -1277,7 +1298,7 @@ namespace GalmeLix
                                         if (!dalretoOutlookMeta.IsNewestVersion)
                                         {
 
-                                            updatesAvailableWPFUserControl.UpdateMsgSelector = (int)OfficeConstants.UpdateMessageSelector.UpdateAvailableMessage;
+                                            updatesAvailableWPFUserControl.UpdateMsgSelector = (int)OfficeConstants.UpdateMessageTypes.UpdateAvailable;
                                             updatesAvailableWPFUserControl.UpdateMsg = dalretoOutlookMeta.UpdateMessage;
                                             // Only the first detection sets the flag, because the
                                             // setter saves settings and invalidates the ribbon
@@ -1287,7 +1308,7 @@ namespace GalmeLix
                                         }
                                         else
                                         {
-                                            updatesAvailableWPFUserControl.UpdateMsgSelector = (int)OfficeConstants.UpdateMessageSelector.CurrentUpToDateMessage;
+                                            updatesAvailableWPFUserControl.UpdateMsgSelector = (int)OfficeConstants.UpdateMessageTypes.AlreadyUpdated;
                                         }
                                     }
                                     updatesAvailableWPFUserControl.OutlookVersion = dalretoOutlookMeta.OutlookVersion;
@@ -1297,13 +1318,13 @@ namespace GalmeLix
                                 {
                                     // A null meta result is shown as a connectivity failure.
                                     updatesAvailableWPFUserControl.UpdateFailedMsgTextBlock.Text += " Please check your INTERNET connection.";
-                                    updatesAvailableWPFUserControl.UpdateMsgSelector = (int)OfficeConstants.UpdateMessageSelector.UpdateFailedMessage;
+                                    updatesAvailableWPFUserControl.UpdateMsgSelector = (int)OfficeConstants.UpdateMessageTypes.ErrorOccured;
                                 }
                             }
                             catch (Exception tt)
                             {
                                 updatesAvailableWPFUserControl.UpdateFailedMsgTextBlock.Text = tt.Message;
-                                updatesAvailableWPFUserControl.UpdateMsgSelector = (int)OfficeConstants.UpdateMessageSelector.UpdateFailedMessage;
+                                updatesAvailableWPFUserControl.UpdateMsgSelector = (int)OfficeConstants.UpdateMessageTypes.ErrorOccured;
                                 Helper.LogExceptionOnSystem(tt.ToString());
                             }
                         }
@@ -1315,7 +1336,7 @@ namespace GalmeLix
                 MessageBoxResult msgBoxResult = MessageBox.Show("Do you want to force update the plugin.", "Force Update", MessageBoxButton.YesNo, MessageBoxImage.Warning);
                 if (msgBoxResult == MessageBoxResult.Yes)
                 {
-                    PleaseWaitWindow pleasewaitWindow = new PleaseWaitWindow();
+                    PleaseWaitCommonWindow pleasewaitWindow = new PleaseWaitCommonWindow();
                     pleasewaitWindow.Show();
                     Helper.DownloadNewOutlookPlugin("", true);
                     pleasewaitWindow.Close();
@@ -1353,7 +1374,7 @@ namespace GalmeLix
                         GetUserEntityData();
                         GetNotebookSettings();
                         if (showPrompt)
-                            Dispatcher.CurrentDispatcher.Invoke(() =>
+                            Helper.UiDispatcher.Invoke(() =>
                                                             {
                                                                 MessageBox.Show(OfficeConstants.tagSyncedMsg, "Dalreto", MessageBoxButton.OK, MessageBoxImage.Asterisk, MessageBoxResult.OK, MessageBoxOptions.DefaultDesktopOnly);
                                                             });
@@ -1370,6 +1391,13 @@ namespace GalmeLix
             // Only an entry whose Progress is Failed turns the button into Retry; pending entries
             // leave it at OK.
             RetryButtonText = (SendStatusList != null && SendStatusList.Any(ss => ss.Progress == OfficeConstants.UploadStatus.Failed.ToString())) ? "Retry" : "OK";
+            bool anyFailed = RetryButtonText == "Retry";
+            if (Settings.Default.errorInUpload != anyFailed)
+            {
+                Settings.Default.errorInUpload = anyFailed;
+                Settings.Default.Save();
+                invalidateRibbon("SyncButton");
+            }
 
             if (mailStatusWindow == null)
                 return;
@@ -1654,7 +1682,7 @@ namespace GalmeLix
             // Tasks have completed successfully"; an empty list gives 0.
             Dispatcher.CurrentDispatcher.Invoke(() =>
             {
-                int totalSucceedCount = SendStatusList.Count(nts => nts.Progress == OfficeConstants.UploadStatus.Complete.ToString());
+                int totalSucceedCount = SendStatusList.Count(nts => nts.Progress == OfficeConstants.UploadStatus.Completed.ToString());
                 int totalCount = SendStatusList.Count;
                 if (totalUploadsCount != totalCount)
                     totalUploadsCount = totalCount;
@@ -1667,7 +1695,7 @@ namespace GalmeLix
             try
             {
                 totalUploadsCount = SendStatusList.Count();
-                int totalSucceedCount = SendStatusList.Count(nts => nts.Progress == OfficeConstants.UploadStatus.Complete.ToString());
+                int totalSucceedCount = SendStatusList.Count(nts => nts.Progress == OfficeConstants.UploadStatus.Completed.ToString());
 
                 // With no entries, ProgressPercent keeps its previous value while the text shows 0
                 // of 0.
@@ -1684,8 +1712,7 @@ namespace GalmeLix
         {
             try
             {
-                loginLabel = "AutoSend";
-                return loginLabel;
+                return "AutoSend";
             }
             catch (Exception pt)
             {

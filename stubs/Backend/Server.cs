@@ -472,7 +472,7 @@ namespace Backend
             return ok;
         }
 
-        static long Time(string v) => long.TryParse(v, out var ms) ? ms : new DateTimeOffset(DateTime.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToUnixTimeMilliseconds();
+        static long Time(string v) => long.TryParse(v, out var ms) ? ms : new DateTimeOffset(DateTime.Parse(v, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal)).ToUnixTimeMilliseconds();
 
         JObject SaveAttachment(Req r)
         {

@@ -29,7 +29,7 @@ namespace GalmeLix.Misc
             List<string> result = new List<string>();
             try
             {
-                RequestsOld requestsOld = new RequestsOld(Properties.Settings.Default.user_domain + "/api/get_all_note_type_for_user/", null, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(Properties.Settings.Default.user_domain + "/api/get_all_note_type_for_user/", null, Helper.DecryptedUsid, false);
                 
                 JObject responseResult = requestsOld.GetJObject();
                 JArray data = (JArray)responseResult["result"];
@@ -61,7 +61,7 @@ namespace GalmeLix.Misc
 
             try
             {
-                RequestsOld requestsOld = new RequestsOld(Properties.Settings.Default.user_domain + "/api/fetch_user_companies_ticker/", null, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(Properties.Settings.Default.user_domain + "/api/fetch_user_companies_ticker/", null, Helper.DecryptedUsid, false);
                 JObject jo = requestsOld.GetJObject();
                 JArray jsonArr = (JArray)jo["result"];
 
@@ -95,7 +95,7 @@ namespace GalmeLix.Misc
                     { "counter", "1" }
                 };
 
-                RequestsOld requestsOld = new RequestsOld(url, parameters, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(url, parameters, Helper.DecryptedUsid, false);
 
             }
             catch (Exception ex)
@@ -110,7 +110,7 @@ namespace GalmeLix.Misc
             try
             {
                 string api_domain = "get_addin_workspaces";
-                RequestsOld requestsOld = new RequestsOld(api_domain, null, "", isDomainSpecial: true);
+                RequestsOld requestsOld = new RequestsOld(api_domain, null, "", useBase: true);
                 JObject responseResult = requestsOld.GetJObject();
                 if (responseResult != null)
                 {
@@ -167,7 +167,7 @@ namespace GalmeLix.Misc
                     { "group", group }
                 };
                 
-                RequestsOld requestsOld = new RequestsOld(url, parameters, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(url, parameters, Helper.DecryptedUsid, false);
 
                 JObject responseResult = requestsOld.GetJObject();
                 if ((bool)responseResult["response"]["status"] && responseResult["result"] != null)
@@ -233,7 +233,7 @@ namespace GalmeLix.Misc
                         { "suggest", textBoxText }, { "counter", autoCompleteCounter.ToString() }
                         };
 
-                RequestsOld requestsOld = new RequestsOld(url, param, "");
+                RequestsOld requestsOld = new RequestsOld(url, param, "", false);
 
                 var jsonResult = requestsOld.GetJObject();
                 if (jsonResult == null)
@@ -307,7 +307,7 @@ namespace GalmeLix.Misc
                     { "counter", "1" }
                 };
 
-                RequestsOld requestsOld = new RequestsOld(apiUrl, param, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(apiUrl, param, Helper.DecryptedUsid, false);
                 
                 var jsonResult = requestsOld.GetJObject();
                 var data = jsonResult["result"];
@@ -343,7 +343,7 @@ namespace GalmeLix.Misc
                     { "tickers", JsonConvert.SerializeObject(tokenLabels) }
                 };
 
-                RequestsOld requestsOld = new RequestsOld(apiUrl, param, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(apiUrl, param, Helper.DecryptedUsid, false);
                 var response = requestsOld.GetJObject();
                 // Success means the reply carries a non-empty "id". A reply without "id" throws
                 // here and is reported as false by the catch.
@@ -372,7 +372,7 @@ namespace GalmeLix.Misc
                     { "term", term },
                     { "counter", "1" }
                 };
-                RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid, false);
             }
             catch (Exception ex)
             {
@@ -392,7 +392,7 @@ namespace GalmeLix.Misc
                     { "action", "add" },
                     { "counter", "1" }
                 };
-                RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid, false);
             }
             catch (Exception ex)
             {
@@ -411,7 +411,7 @@ namespace GalmeLix.Misc
                     { "action", "add" },
                     { "counter", "1" }
                 };
-                RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid, false);
             }
             catch (Exception ex)
             {
@@ -435,7 +435,7 @@ namespace GalmeLix.Misc
                     { "counter", "2" },
                 };
 
-                RequestsOld requestsOld = new RequestsOld(apiUrl, dictionary, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(apiUrl, dictionary, Helper.DecryptedUsid, false);
                 
                 var jsonResult = requestsOld.GetJObject();
                 var facetData = jsonResult["result"]["facets"]["tickers"]["terms"];
@@ -478,7 +478,7 @@ namespace GalmeLix.Misc
                     { "counter", autoCompleteCounter.ToString() }
                 };
 
-                RequestsOld requestsOld = new RequestsOld("search_entities", param, "", isDomainSpecial: true);
+                RequestsOld requestsOld = new RequestsOld("search_entities", param, "", useBase: true);
 
                 var jsonResult = requestsOld.GetJObject();
                 if (jsonResult == null)
@@ -585,7 +585,7 @@ namespace GalmeLix.Misc
                 { "updated_at", createdAt }
             };
 
-            RequestsOld requestsOld = new RequestsOld(apiUrl, postParameters, Helper.DecryptedUsid);
+            RequestsOld requestsOld = new RequestsOld(apiUrl, postParameters, Helper.DecryptedUsid, false);
 
             JObject jsonResult = requestsOld.GetJObject();
             var notesApiResponse = new NotesApiResponse();
@@ -600,6 +600,81 @@ namespace GalmeLix.Misc
                     notesApiResponse.ParentNoteId = jsonResult["error"]["inner_error"]["id"].ToString();
 
                 notesApiResponse.IsSuccess = true;
+            }
+        }
+        public NotesApiResponse CreateNote(string parentFileId, List<string> childFileIdList, GalmeLix.VM.NoteToSendInfoBase noteToSendInfo)
+        {
+            try
+            {
+                String url = Properties.Settings.Default.user_domain + "/api/notes/";
+                string type = "attachment";
+                var parentFile = new List<Dictionary<string, string>>() { new Dictionary<string, string>() { { "file_id", parentFileId } } };
+                var childFiles = new List<Dictionary<string, string>>();
+                foreach (string childFileId in childFileIdList) childFiles.Add(new Dictionary<string, string>() { { "file_id", childFileId } });
+                List<string> excludeCompanyList = new List<string>();
+                // Tickers is lowercased and split, dropping only an empty last entry. Tickers and
+                // ShareSettings must be non-null, or the call fails through the catch.
+                excludeCompanyList = noteToSendInfo.Tickers.ToLower().Split(',').ToList();
+                try { if (excludeCompanyList.Last() == "") excludeCompanyList.RemoveAt(excludeCompanyList.Count - 1); } catch { }
+                List<string> excludeTagsList = new List<string>();
+                if (!string.IsNullOrEmpty(noteToSendInfo.TagIds)) excludeTagsList = noteToSendInfo.TagIds.Split(',').ToList();
+                try { if (excludeTagsList.Last() == "") excludeTagsList.RemoveAt(excludeTagsList.Count - 1); } catch { }
+                List<string> excludeUsersList = new List<string>();
+                List<string> excludeUserGroupsList = new List<string>();
+                string unformattedSharewithList = noteToSendInfo.ShareSettings.Replace("@", "");
+                List<string> lstOfSharewith = unformattedSharewithList.Split(',').ToList();
+                // Only an empty last entry (the trailing comma) is dropped.
+                try { if (lstOfSharewith.Last() == "") lstOfSharewith.RemoveAt(lstOfSharewith.Count - 1); } catch { }
+                // Entries ending in "(Group)" go to allowed_groups with the suffix removed; all
+                // others go to allowed_users.
+                foreach (var sh in lstOfSharewith)
+                {
+                    if (sh.EndsWith("(Group)")) excludeUserGroupsList.Add(sh.Substring(0, sh.Length - 7));
+                    else excludeUsersList.Add(sh);
+                }
+                if(currentDataContext != null)
+                {
+                    // With a data context, an empty category is sent as null instead of "".
+                    if (noteToSendInfo.Category == "") noteToSendInfo.Category = null;
+                }
+
+                var parameters = new Dictionary<string, string>() {
+                    { "ref", noteToSendInfo.MailItemWrapperId },
+                    { "type", type },
+                    { "title", noteToSendInfo.Title },
+                    { "file", JsonConvert.SerializeObject(parentFile) },
+                    { "attachments", JsonConvert.SerializeObject(childFiles) },
+                    { "tickers", JsonConvert.SerializeObject(excludeCompanyList) },
+                    { "tags", JsonConvert.SerializeObject(excludeTagsList) },
+                    { "allowed_users", JsonConvert.SerializeObject(excludeUsersList) },
+                    { "allowed_groups", JsonConvert.SerializeObject(excludeUserGroupsList) },
+                    { "category", noteToSendInfo.Category }
+                };
+
+
+                RequestsOld req = new RequestsOld(url, parameters, Helper.DecryptedUsid, false);
+
+                JObject jsonResponse = req.GetJObject();
+                var noteApiResponse = new NotesApiResponse();
+                if (jsonResponse != null)
+                {
+                    // A reply without "id" is read as an error carrying the existing note id in
+                    // inner_error, and still counts as success, so a duplicate create yields the
+                    // earlier note.
+                    if (jsonResponse.ContainsKey("id")) noteApiResponse.ParentNoteId = jsonResponse["id"].ToString();
+                    else noteApiResponse.ParentNoteId = ((JValue)jsonResponse["error"]["inner_error"]["id"]).ToString();
+                    noteApiResponse.IsSuccess = true;
+                }
+                return noteApiResponse;
+            }
+            catch (Exception ex)
+            {
+                Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.CheckInternetConnection();
+                return new NotesApiResponse()
+                {
+                    IsSuccess = false
+                };
             }
         }
 
@@ -649,7 +724,7 @@ namespace GalmeLix.Misc
                 if (!string.IsNullOrEmpty(ticker))
                     dictionary.Add("tickers", JsonConvert.SerializeObject(new List<string>() { ticker }));
 
-                RequestsOld requestsOld = new RequestsOld(apiUrl, dictionary, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(apiUrl, dictionary, Helper.DecryptedUsid, false);
 
                 JObject jsonResult = requestsOld.GetJObject();
                 JToken notes = jsonResult["result"]["notes"];
@@ -782,7 +857,7 @@ namespace GalmeLix.Misc
             try
             {
                 string api_domain = "fetch_excel_ticker_labels";
-                RequestsOld requestsOld = new RequestsOld(api_domain, new Dictionary<string, string>{{"tickers",  JsonConvert.SerializeObject(tickerList)}}, "", isDomainSpecial: true);
+                RequestsOld requestsOld = new RequestsOld(api_domain, new Dictionary<string, string>{{"tickers",  JsonConvert.SerializeObject(tickerList)}}, "", useBase: true);
                 JObject responseResult = requestsOld.GetJObject();
                 JObject data = (JObject)responseResult["result"];
                 if (data != null)
@@ -859,7 +934,7 @@ namespace GalmeLix.Misc
                             { "note_section_data", JsonConvert.SerializeObject(noteSectionData) },
                             { "counter", "2" }
                         };
-                        RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid);
+                        RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid, false);
 
                         thesisEntityResult = requestsOld.GetJObject();
                     }
@@ -879,7 +954,7 @@ namespace GalmeLix.Misc
                             { "attachment_list", JsonConvert.SerializeObject(attachmentList) },
                             { "counter", "2" }
                         };
-                        RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid);
+                        RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid, false);
 
                         thesisEntityResult = requestsOld.GetJObject();
                     }
@@ -902,7 +977,7 @@ namespace GalmeLix.Misc
                         // the server's default lock behaviour applies.
                         if (forceLock != null)
                             params1.Add("force_lock", forceLock);
-                        RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid);
+                        RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid, false);
                         
                         thesisEntityResult = requestsOld.GetJObject();
                     }
@@ -954,7 +1029,7 @@ namespace GalmeLix.Misc
                     params1["groups"] = JsonConvert.SerializeObject(groups);
                  if (externalEmails != null && externalEmails.Any())
                     params1["external_emails"] = JsonConvert.SerializeObject(externalEmails);
-                RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(apiUrl, params1, Helper.DecryptedUsid, false);
 
                 thesisEntityResult = requestsOld.GetJObject();
                 return thesisEntityResult;
@@ -1049,7 +1124,7 @@ namespace GalmeLix.Misc
                         { "counter", "2" }
                     };
 
-                    RequestsOld requestsOld = new RequestsOld(apiUrl, postParameters, Helper.DecryptedUsid);
+                    RequestsOld requestsOld = new RequestsOld(apiUrl, postParameters, Helper.DecryptedUsid, false);
                     
                     InitialLoadingResult = requestsOld.GetJObject();
                 }
@@ -1074,7 +1149,7 @@ namespace GalmeLix.Misc
                     { "note", note }
                 };
                 var url = Properties.Settings.Default.user_domain + "/api/fetch_all_users/";
-                RequestsOld requestsOld = new RequestsOld(url, postParameters, Helper.DecryptedUsid);
+                RequestsOld requestsOld = new RequestsOld(url, postParameters, Helper.DecryptedUsid, false);
 
                 JObject response = requestsOld.GetJObject();
                 JToken jsonArr = response["result"];

@@ -200,6 +200,7 @@ namespace GalmeLix.VM
         private int currentThesisIndex = 0;
 
         private int totalMails = 0;
+        private List<MailItemWrapper> mails;
 
         public Visibility AreNextBackButtonVisible
         {
@@ -544,8 +545,8 @@ namespace GalmeLix.VM
         }
 
         /// <summary>
-        /// Builds one entry per selected mail that has a MailItem. totalMails counts the whole
-        /// selection.
+        /// Builds one entry per selected mail that has a MailItem. totalMails counts those
+        /// mails.
         /// </summary>
         private void CreateChildVMForIndividualTag()
         {
@@ -555,10 +556,13 @@ namespace GalmeLix.VM
                 {
                     if (ribbon.CurrentSelection.Count > 0)
                     {
-                        totalMails = ribbon.CurrentSelection.Count;
+                        // Kept here: the ribbon replaces CurrentSelection on every send, and entry i
+                        // of DataToSendList belongs to mails[i].
+                        mails = ribbon.CurrentSelection.Where(w => w.MailItem != null).ToList();
+                        totalMails = mails.Count;
 
                         DataToSendList = new List<ThesisDataToSendVM>();
-                        foreach (MailItemWrapper mailWrapper in ribbon.CurrentSelection)
+                        foreach (MailItemWrapper mailWrapper in mails)
                         {
                             if (mailWrapper.MailItem != null)
                             {
@@ -695,7 +699,7 @@ namespace GalmeLix.VM
 
                         // The stored upload type is compared to the dictionary value, not the enum
                         // name.
-                        if (dtsm.UploadType == OfficeData.uploadTypeDict[OfficeConstants.UploadType.AddBlockAndPublish.ToString()])
+                        if (dtsm.UploadType == OfficeData.uploadTypeDict[OfficeConstants.UploadType.ThesisPublish.ToString()])
                             dataToSend.AddBlockAndPublish = true;
                         else dataToSend.AddBlock = true;
                         
@@ -942,10 +946,10 @@ namespace GalmeLix.VM
                         // Items that are already queued (in flight) or already succeeded are
                         // skipped. An item is queued by wrapper id and NoteToSendInfoID, and stays
                         // queued until the worker finishes with it.
-                        if (ribbon.entryIDQueue.Any(ss => ss.Key == ntsi.MailItemWrapperId && ss.Value == ntsi.NoteToSendInfoID) || ntsi.Progress == OfficeConstants.UploadStatus.Succeeded.ToString())
+                        if (ribbon.entryIDQueue.Any(ss => ss.Key == ntsi.MailItemWrapperId && ss.Value == ntsi.NoteToSendInfoID) || ntsi.Progress == OfficeConstants.UploadStatus.Completed.ToString())
                             continue;
                         
-                        ntsi.Progress = OfficeConstants.UploadStatus.InProgress.ToString();
+                        ntsi.Progress = OfficeConstants.UploadStatus.Uploading.ToString();
 
                         // This restores the saved share and publish choices, so publishing after
                         // the upload uses them. The first item for a given thesis decides.
@@ -973,22 +977,22 @@ namespace GalmeLix.VM
                                     NoteToSendInfo thesisTosend = new NoteToSendInfo
                                     {
                                         ItemType = "Email",
-                                        Title = IsManualWindow ? (!string.IsNullOrEmpty(tosend.BlockTitle) ? tosend.BlockTitle : ribbon.CurrentSelection[i].MailItem.Subject) : ribbon.autoSendMailItem.MailItem.Subject,
-                                        Progress = OfficeConstants.UploadStatus.InProgress.ToString(),
-                                        MailItemWrapperId = IsManualWindow ? ribbon.CurrentSelection[i].MailItemWrapperId : ribbon.autoSendMailItem.MailItemWrapperId,
+                                        Title = IsManualWindow ? (!string.IsNullOrEmpty(tosend.BlockTitle) ? tosend.BlockTitle : mails[i].MailItem.Subject) : ribbon.autoSendMailItem.MailItem.Subject,
+                                        Progress = OfficeConstants.UploadStatus.Uploading.ToString(),
+                                        MailItemWrapperId = IsManualWindow ? mails[i].MailItemWrapperId : ribbon.autoSendMailItem.MailItemWrapperId,
                                         TimeStamp = DateTime.Now
                                     };
 
                                     // A nonzero auto ID replaces the item's own ID. Status entries
                                     // are matched on this ID later.
-                                    if (ribbon.autoNoteToSendInfoID != 0)
+                                    if (!IsManualWindow && ribbon.autoNoteToSendInfoID != 0)
                                         thesisTosend.NoteToSendInfoID = ribbon.autoNoteToSendInfoID;
 
                                     thesisTosend.SectionId = section.SectionId;
-                                    thesisTosend.EmailHtml = IsManualWindow ? ribbon.CurrentSelection[i].MailItem.HTMLBody : ribbon.autoSendMailItem.MailItem.HTMLBody;
+                                    thesisTosend.EmailHtml = IsManualWindow ? mails[i].MailItem.HTMLBody : ribbon.autoSendMailItem.MailItem.HTMLBody;
                                     thesisTosend.NoteId = thesisWithSection.NoteId;
                                     thesisTosend.ThesisId = thesisWithSection.ThesisId;
-                                    thesisTosend.OriginalMailEntryId = IsManualWindow ? ribbon.CurrentSelection[i].MailItemEntryId : ribbon.autoSendMailItem.MailItemEntryId;
+                                    thesisTosend.OriginalMailEntryId = IsManualWindow ? mails[i].MailItemEntryId : ribbon.autoSendMailItem.MailItemEntryId;
                                     thesisTosend.AttachmentDetails = new List<List<string>>();
                                     // Attachments are handled from the highest Outlook index down,
                                     // so AttachmentDetails lists them in reverse attachment order.
@@ -998,7 +1002,7 @@ namespace GalmeLix.VM
                                         if (image_details.IsSelected)
                                         {
                                             Microsoft.Office.Interop.Outlook.Attachment attachment = (IsManualWindow ?
-                                                ribbon.CurrentSelection[i].MailItem.Attachments[image_details.AttachmentIndex] :
+                                                mails[i].MailItem.Attachments[image_details.AttachmentIndex] :
                                                 ribbon.autoSendMailItem.MailItem.Attachments[image_details.AttachmentIndex]
                                                 );
                                             string safeFilename = ribbon.GetSafeFilename(image_details.AttachmentFileName);
@@ -1013,8 +1017,8 @@ namespace GalmeLix.VM
                                     }
 
                                     if (tosend.AddBlockAndPublish)
-                                        thesisTosend.UploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.AddBlockAndPublish.ToString()];
-                                    else thesisTosend.UploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.AddBlock.ToString()];
+                                        thesisTosend.UploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.ThesisPublish.ToString()];
+                                    else thesisTosend.UploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.ThesisBlock.ToString()];
 
                                     ThesisToSendList.Add(thesisTosend);
                                 }
@@ -1143,8 +1147,8 @@ namespace GalmeLix.VM
                         ThesisId = ntsi.ThesisId,
                         AddedUserAndGroups = ntsi.ShareSettings,
                         Comment = ntsi.Comment,
-                        SendNotification = ntsi.SendNotification,
                         Publish = ntsi.Publish,
+                        SendNotification = ntsi.SendNotification,
                     };
                     AllThesisPublishInfo.Add(thesisPublishInfo);
                 }
@@ -1172,24 +1176,24 @@ namespace GalmeLix.VM
                             {
                                 // Title uses the block title from the window and falls back to the
                                 // mail subject. The index i pairs DataToSendList with
-                                // CurrentSelection by position.
+                                // the mails kept at creation by position.
                                 NoteToSendInfo thesisTosend = new NoteToSendInfo
                                 {
                                     ItemType = "Email",
-                                    Title = IsManualWindow ? (!string.IsNullOrEmpty(tosend.BlockTitle) ? tosend.BlockTitle : ribbon.CurrentSelection[i].MailItem.Subject) : ribbon.autoSendMailItem.MailItem.Subject,
-                                    Progress = OfficeConstants.UploadStatus.InProgress.ToString(),
-                                    MailItemWrapperId = IsManualWindow ? ribbon.CurrentSelection[i].MailItemWrapperId : ribbon.autoSendMailItem.MailItemWrapperId,
+                                    Title = IsManualWindow ? (!string.IsNullOrEmpty(tosend.BlockTitle) ? tosend.BlockTitle : mails[i].MailItem.Subject) : ribbon.autoSendMailItem.MailItem.Subject,
+                                    Progress = OfficeConstants.UploadStatus.Uploading.ToString(),
+                                    MailItemWrapperId = IsManualWindow ? mails[i].MailItemWrapperId : ribbon.autoSendMailItem.MailItemWrapperId,
                                     TimeStamp = DateTime.Now
                                 };
 
-                                if (ribbon.autoNoteToSendInfoID != 0)
+                                if (!IsManualWindow && ribbon.autoNoteToSendInfoID != 0)
                                     thesisTosend.NoteToSendInfoID = ribbon.autoNoteToSendInfoID;
 
                                 thesisTosend.SectionId = section.SectionId;
-                                thesisTosend.EmailHtml = IsManualWindow ? ribbon.CurrentSelection[i].MailItem.HTMLBody : ribbon.autoSendMailItem.MailItem.HTMLBody;
+                                thesisTosend.EmailHtml = IsManualWindow ? mails[i].MailItem.HTMLBody : ribbon.autoSendMailItem.MailItem.HTMLBody;
                                 thesisTosend.NoteId = thesisWithSection.NoteId;
                                 thesisTosend.ThesisId = thesisWithSection.ThesisId;
-                                thesisTosend.OriginalMailEntryId = IsManualWindow ? ribbon.CurrentSelection[i].MailItemEntryId : ribbon.autoSendMailItem.MailItemEntryId;
+                                thesisTosend.OriginalMailEntryId = IsManualWindow ? mails[i].MailItemEntryId : ribbon.autoSendMailItem.MailItemEntryId;
                                 thesisTosend.AttachmentDetails = new List<List<string>>();
                                 List<ThesisAttachmentInfo> ImageAttachmentDetails = tosend.NoteAttachments.OrderByDescending(o => o.AttachmentIndex).ToList();
                                 foreach (ThesisAttachmentInfo image_details in ImageAttachmentDetails)
@@ -1197,7 +1201,7 @@ namespace GalmeLix.VM
                                     if (image_details.IsSelected)
                                     {
                                         Microsoft.Office.Interop.Outlook.Attachment attachment = (IsManualWindow ?
-                                            ribbon.CurrentSelection[i].MailItem.Attachments[image_details.AttachmentIndex] :
+                                            mails[i].MailItem.Attachments[image_details.AttachmentIndex] :
                                             ribbon.autoSendMailItem.MailItem.Attachments[image_details.AttachmentIndex]
                                             );
                                         string safeFilename = ribbon.GetSafeFilename(image_details.AttachmentFileName);
@@ -1218,8 +1222,8 @@ namespace GalmeLix.VM
                                     thesisTosend.SendNotification = thesisPublishInfo.SendNotification;
                                     thesisTosend.Publish = thesisPublishInfo.Publish;
                                     if (thesisPublishInfo.Publish)
-                                        thesisTosend.UploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.AddBlockAndPublish.ToString()];
-                                    else thesisTosend.UploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.AddBlock.ToString()];
+                                        thesisTosend.UploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.ThesisPublish.ToString()];
+                                    else thesisTosend.UploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.ThesisBlock.ToString()];
                                 }
 
                                 ThesisToSendList.Add(thesisTosend);
@@ -1316,7 +1320,7 @@ namespace GalmeLix.VM
                                         // The temp path ends with the safe file name, so this
                                         // gives the attachment's own extension, for example
                                         // ".png".
-                                        string ext = Path.GetExtension(File_Path).ToString();
+                                        string ext = Path.GetExtension(File_Path).ToLowerInvariant();
                                         if (OfficeConstants.AllImageExtensions.Contains(ext))
                                             inline_attachment_list.Add(attachment_item);
                                         else attachment_list.Add(attachment_item);
@@ -1541,16 +1545,16 @@ namespace GalmeLix.VM
                                 // Any upload type other than AddBlockAndPublish is matched as
                                 // AddBlock. This must match the key the status entry was created
                                 // with.
-                                if (thesisToSend.UploadType == OfficeData.uploadTypeDict[OfficeConstants.UploadType.AddBlockAndPublish.ToString()])
-                                    ThesisUploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.AddBlockAndPublish.ToString()];
-                                else ThesisUploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.AddBlock.ToString()];
+                                if (thesisToSend.UploadType == OfficeData.uploadTypeDict[OfficeConstants.UploadType.ThesisPublish.ToString()])
+                                    ThesisUploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.ThesisPublish.ToString()];
+                                else ThesisUploadType = OfficeData.uploadTypeDict[OfficeConstants.UploadType.ThesisBlock.ToString()];
 
                                 // A matching entry must exist in both lists, with the same wrapper
                                 // id, NoteToSendInfoID and upload type. First throws otherwise,
                                 // and the outer catch then ends the whole batch, including
                                 // publishing.
-                                ribbon.SendStatusList.First(ss => ss.MailItemWrapperId == thesisToSend.MailItemWrapperId && ss.NoteToSendInfoID == thesisToSend.NoteToSendInfoID && ss.UploadType == ThesisUploadType).Progress = OfficeConstants.UploadStatus.Succeeded.ToString();
-                                ribbon.AllUploadsList.First(ss => ss.MailItemWrapperId == thesisToSend.MailItemWrapperId && ss.NoteToSendInfoID == thesisToSend.NoteToSendInfoID && ss.UploadType == ThesisUploadType).Progress = OfficeConstants.UploadStatus.Succeeded.ToString();
+                                ribbon.SendStatusList.First(ss => ss.MailItemWrapperId == thesisToSend.MailItemWrapperId && ss.NoteToSendInfoID == thesisToSend.NoteToSendInfoID && ss.UploadType == ThesisUploadType).Progress = OfficeConstants.UploadStatus.Completed.ToString();
+                                ribbon.AllUploadsList.First(ss => ss.MailItemWrapperId == thesisToSend.MailItemWrapperId && ss.NoteToSendInfoID == thesisToSend.NoteToSendInfoID && ss.UploadType == ThesisUploadType).Progress = OfficeConstants.UploadStatus.Completed.ToString();
                                     
                                 if (ribbon.ThesisFailedItemsList != null && ribbon.ThesisFailedItemsList.Any(fi => fi.MailItemWrapperId == thesisToSend.MailItemWrapperId && fi.NoteToSendInfoID == thesisToSend.NoteToSendInfoID))
                                     ribbon.ThesisFailedItemsList.Remove(ribbon.ThesisFailedItemsList.First(fi => fi.MailItemWrapperId == thesisToSend.MailItemWrapperId && fi.NoteToSendInfoID == thesisToSend.NoteToSendInfoID));
@@ -1564,7 +1568,7 @@ namespace GalmeLix.VM
                                     // exists.
                                     if (ribbon.SavedNoteInfoList != null && ribbon.SavedNoteInfoList.Any(fi => fi.MailItemWrapperId == thesisToSend.MailItemWrapperId && fi.NoteToSendInfoID == thesisToSend.NoteToSendInfoID))
                                     {
-                                        ribbon.SavedNoteInfoList.First(fi => fi.MailItemWrapperId == thesisToSend.MailItemWrapperId && fi.NoteToSendInfoID == thesisToSend.NoteToSendInfoID).Progress = OfficeConstants.UploadStatus.Succeeded.ToString();
+                                        ribbon.SavedNoteInfoList.First(fi => fi.MailItemWrapperId == thesisToSend.MailItemWrapperId && fi.NoteToSendInfoID == thesisToSend.NoteToSendInfoID).Progress = OfficeConstants.UploadStatus.Completed.ToString();
                                         ribbon.SavedNoteInfoList.Remove(ribbon.SavedNoteInfoList.First(fi => fi.MailItemWrapperId == thesisToSend.MailItemWrapperId && fi.NoteToSendInfoID == thesisToSend.NoteToSendInfoID));
                                     }
                                 }

@@ -1,12 +1,8 @@
 using Microsoft.Win32;
 using OfficeCommon.Models;
 using GalmeLix.Controls;
-using GalmeLix.Drawing;
-using GalmeLix.Enumerations;
 using GalmeLix.Forms;
-using GalmeLix.Interface;
 using GalmeLix.Misc;
-using GalmeLix.Service;
 using GalmeLix.VM;
 using System;
 using System.Collections;
@@ -43,9 +39,6 @@ namespace GalmeLix.Windows
             try
             {
                 InitializeComponent();
-                // The window is its own binding source for the proxy fields. These properties
-                // raise no change notification, so their values are set here in the constructor.
-                this.DataContext = this;
                 ribbon = outlookRibbon;
 
                 SettingsWindowViewModel = new VM.SettingsWindowVM(ribbon);
@@ -76,7 +69,9 @@ namespace GalmeLix.Windows
                     ManualProxyIP = Properties.Settings.Default.ProxyIP;
                     ManualProxyPort = Properties.Settings.Default.ProxyPort;
                 }
-                
+                // The window is its own binding source for the proxy fields and the view model.
+                // These properties raise no change notification, so it is set once all are filled.
+                this.DataContext = this;
             }
             catch (Exception ex)
             {
@@ -1225,13 +1220,7 @@ namespace GalmeLix.Windows
                 // Cleared after every save, in either mode, so Helper.httpClient does not keep a
                 // client built under the previous proxy settings.
                 Helper.httpClient = null;
-                // The window is closed through the Windows Forms form that owns the button's HWND,
-                // not through this.Close(). If no Forms control owns that handle, FromChildHandle
-                // returns null, the next line throws, and the exception is only logged, so the
-                // window stays open.
-                var source = (HwndSource)PresentationSource.FromVisual(sender as System.Windows.Controls.Button);
-                var ctrl = System.Windows.Forms.Control.FromChildHandle(source.Handle);
-                ctrl.FindForm().Close();
+                this.Close();
 
             }
             catch (Exception ex)

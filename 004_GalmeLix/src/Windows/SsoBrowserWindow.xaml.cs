@@ -42,7 +42,7 @@ namespace GalmeLix.Windows
             }
             catch (Exception ex)
             {
-                Misc.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
             }
         }
 
@@ -69,7 +69,7 @@ namespace GalmeLix.Windows
             }
             catch (Exception ex)
             {
-                Misc.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
             }
         }
 
@@ -127,7 +127,7 @@ namespace GalmeLix.Windows
             }
             catch (Exception ex)
             {
-                Misc.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
             }
         }
 
@@ -169,7 +169,7 @@ namespace GalmeLix.Windows
             }
             catch (Exception ex)
             {
-                Misc.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
             }
             return cookies;
         }

@@ -1,0 +1,6 @@
+namespace GalmeLix.Models
+{
+    public class AttachmentInfo
+    {
+    }
+}
