@@ -44,6 +44,7 @@ namespace PriteTec
             {
                 System.Net.ServicePointManager.SecurityProtocol |= System.Net.SecurityProtocolType.Tls11 | System.Net.SecurityProtocolType.Tls12;
                 SessionEnding += Application_SessionEnding;
+                Directory.CreateDirectory(OfficeConstants.priteTecFilesDir);
                 IsSecondApp = false;
                 bool aIsNewInstance;
                 // Requesting initial ownership with a fixed name makes the first process the
@@ -111,7 +112,10 @@ namespace PriteTec
                     }
                     OpenPrimaryWindow();
                     if (mainVM.IsUserLoggedIn)
+                    {
                         mainVM.MakeChildVmDbCalls();
+                        ThreadPool.QueueUserWorkItem(mainVM.CheckForUpdatesBG);
+                    }
                     else
                         mainVM.ShowLoginControl();
                 }
@@ -128,6 +132,15 @@ namespace PriteTec
             {
                 Helper.LogExceptionOnSystem(exception.ToString());
             }
+        }
+
+        /// <summary>
+        /// Lets a restarted copy take the single-instance mutex while this process shuts down.
+        /// </summary>
+        public void ReleaseSingleInstance()
+        {
+            mutex.ReleaseMutex();
+            mutex.Dispose();
         }
 
         private void Application_SessionEnding(object sender, SessionEndingCancelEventArgs e)

@@ -40,7 +40,7 @@ namespace PriteTec.Helpers
                 var extraParams = new Dictionary<string, object>
                 {
                     {"qqfile",fileName},
-                    {"attachments[]", new FileUploader.FileParameter(data, fileName, "application/vnd.openxmlformats-officedocument.presentationml.presentation")},
+                    {"attachments[]", new FileUploader.FileParameter(data, fileName, System.Web.MimeMapping.GetMimeMapping(fileName))},
                     {"chat","false"},
                     {"csrf_name","csrfmiddlewaretoken"},
                     {"csrf_xname","X-CSRFToken"},
@@ -92,7 +92,7 @@ namespace PriteTec.Helpers
             }
             catch (Exception ex)
             {
-                Helpers.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
                 return new UploadApiResponse { IsSuccess = false };
             }
         }
@@ -141,16 +141,13 @@ namespace PriteTec.Helpers
                     listAddedtags = noteTags.Split(',').ToList();
                     try
                     {
-                        if (shareToList.Any())
+                        // Like tickers and tags, the share list loses its last element only when it
+                        // is the empty entry after a trailing comma. The surrounding empty catch
+                        // swallows any failure here so the note is still created.
+                        if (shareToList.Last() == "")
                         {
-                            // The last element is always dropped, on the assumption that the share
-                            // string ends with a trailing comma and so splits into a final empty
-                            // entry. With no trailing comma, the last real recipient is lost.
                             shareToList.RemoveAt(shareToList.Count - 1);
                         }
-                        // Unlike the share list, tickers and tags only lose the last element when
-                        // it is empty. The surrounding empty catch swallows any failure here so
-                        // the note is still created.
                         if (listAddedTickers.Last() == "")
                         {
                             listAddedTickers.RemoveAt(listAddedTickers.Count - 1);
@@ -178,7 +175,7 @@ namespace PriteTec.Helpers
                     {"shared_groups",JsonConvert.SerializeObject(listShareGroup) },
                     {"added_tickers",JsonConvert.SerializeObject(listAddedTickers) },
                     {"added_tags",JsonConvert.SerializeObject(listAddedtags) },
-                }, Helpers.Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
 
                 var result = new CreateNoteForAttachmentResponse();
                 JObject jObject = purpose.GetJObject();
@@ -207,7 +204,7 @@ namespace PriteTec.Helpers
                     {"note_id",noteId },
                     {"s3_id",s3key },
                     {"file_name",noteNewName }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
 
                 JObject jObject = purpose.GetJObject();
                 var result = jObject["result"].ToString() == "True";
@@ -258,7 +255,7 @@ namespace PriteTec.Helpers
                 if (!string.IsNullOrEmpty(ticker))
                     dictionary.Add("tickers", JsonConvert.SerializeObject(new List<string> { ticker }));
 
-                var purpose = new RequestsOld(fetchNotesListViewApiPoint, dictionary, Helper.DecryptedUsid);
+                var purpose = new RequestsOld(fetchNotesListViewApiPoint, dictionary, Helper.DecryptedUsid, false);
                  
                 JObject jObject = purpose.GetJObject();
 
@@ -288,8 +285,8 @@ namespace PriteTec.Helpers
                             NoteTitle = res["note_title"].ToString().Replace(Environment.NewLine, string.Empty),
                             NoteOwner = concatOwner,
                             NoteType = res["type"].ToString().Replace(Environment.NewLine, string.Empty),
-                            CreatedDate = Math.Round((double)res["note_creation_date"] / 1000).ConvertUnixTimeStampToShortDateTime(),
-                            LastUpdatedDate = Math.Round((double)res["timestamp"] / 1000).ConvertUnixTimeStampToShortDateTime(),
+                            CreatedDate = CommonHelper.ConvertUnixTimeStampToShortDateTime(Math.Round((double)res["note_creation_date"] / 1000)),
+                            LastUpdatedDate = CommonHelper.ConvertUnixTimeStampToShortDateTime(Math.Round((double)res["timestamp"] / 1000)),
                             IsDisabled = res["user"].ToString() != Settings.Default.UserName && res["collab"].ToString() == "0"
                         };
 
@@ -393,7 +390,7 @@ namespace PriteTec.Helpers
                     {"team_hl","true" },
                     {"title","" },
                     {"counter","1" }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
 
                 var response = new GetNoteHtmlResponse();
                 JObject jObject = purpose.GetJObject();
@@ -441,7 +438,7 @@ namespace PriteTec.Helpers
                 var purpose = new RequestsOld(saveAttachmentApiPoint, new Dictionary<string, string>
                 {
                     {"dataDict",JsonConvert.SerializeObject(dataDict) }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
 
                 JObject jObject = purpose.GetJObject();
                 var response = new SaveAttachmentResponse
@@ -517,7 +514,7 @@ namespace PriteTec.Helpers
                 var purpose = new RequestsOld(getNoteHtmlApiPoint, new Dictionary<string, string>
                 {
                     {"s3_id",s3_id }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
 
                 JObject jObject = purpose.GetJObject();
                 GetNoteByOriginalFileS3IdResponse response = new GetNoteByOriginalFileS3IdResponse();
@@ -551,7 +548,7 @@ namespace PriteTec.Helpers
                 var purpose = new RequestsOld(fetchDocsMetaDataApiPoint, new Dictionary<string, string>
                 {
                     {"doc_ids",JsonConvert.SerializeObject(noteIds) },
-                }, Helper.DecryptedApid);
+                }, Helper.DecryptedApid, false);
 
                 JObject jObject = purpose.GetJObject();
                 var result = jObject["result"];
@@ -601,7 +598,7 @@ namespace PriteTec.Helpers
                     {"share_user",share_user},
                     {"action","add" },
                     {"counter","1" },
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
             }
             catch (Exception ex)
             {
@@ -621,7 +618,7 @@ namespace PriteTec.Helpers
                     {"user_group",user_group},
                     {"action","add" },
                     {"counter","1" },
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
             }
             catch (Exception ex)
             {
@@ -646,7 +643,7 @@ namespace PriteTec.Helpers
                     {"action","add" },
                     {"term",term },//Entity Token Label or # Hashtags
                     {"counter","1" },
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
             }
             catch(Exception ex)
             {
@@ -685,7 +682,7 @@ namespace PriteTec.Helpers
             }
             catch (Exception ex)
             {
-                Helpers.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
                 return tickerTokenLabelDict;
             }
         }
@@ -697,7 +694,7 @@ namespace PriteTec.Helpers
             {
                 string getAllNoteTypeForUserApiPoint = Settings.Default.UserDomain + "/api/get_all_note_type_for_user/";
 
-                var purpose = new RequestsOld(getAllNoteTypeForUserApiPoint, null, Helper.DecryptedUsid);
+                var purpose = new RequestsOld(getAllNoteTypeForUserApiPoint, null, Helper.DecryptedUsid, false);
                 JObject jObject = purpose.GetJObject();
                 JArray result = (JArray)jObject["result"];
 
@@ -712,7 +709,7 @@ namespace PriteTec.Helpers
                     }
                     catch (Exception ex)
                     {
-                        Helpers.Helper.LogExceptionOnSystem("Error in parsing category", ex.Message);
+                        Helper.LogExceptionOnSystem("Error in parsing category", ex.Message);
                     }
                 }
                 return categories;
@@ -731,7 +728,7 @@ namespace PriteTec.Helpers
             {
                 string fetchUserCompaniesTickerApiPoint = Settings.Default.UserDomain + "/api/fetch_user_companies_ticker/";
 
-                var purpose = new RequestsOld(fetchUserCompaniesTickerApiPoint, null, Helper.DecryptedUsid);
+                var purpose = new RequestsOld(fetchUserCompaniesTickerApiPoint, null, Helper.DecryptedUsid, false);
                 JObject jObject = purpose.GetJObject();
                 JArray result = (JArray)jObject["result"];
 
@@ -742,7 +739,7 @@ namespace PriteTec.Helpers
             }
             catch(Exception ex)
             {
-                Helpers.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
                 return userEntities;
             }
         }
@@ -758,11 +755,11 @@ namespace PriteTec.Helpers
                     {"note_id",noteId },
                     {"kind",category },
                     {"counter","1" }
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
             }
             catch (Exception ex)
             {
-                Helpers.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
             }
         }
 
@@ -795,7 +792,7 @@ namespace PriteTec.Helpers
             }
             catch (Exception ex)
             {
-                Helpers.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
                 return workspaces;
             }
         }
@@ -814,7 +811,7 @@ namespace PriteTec.Helpers
                     {"pagetype", pageType },
                     {"suggest", textBoxText },
                     {"counter",autoCompleteCounter.ToString() }
-                });
+                }, "", false);
 
                 JObject jObject = purpose.GetJObject();
 
@@ -851,10 +848,10 @@ namespace PriteTec.Helpers
                 }
 
                 //add Custom/User Entities to the list.
-                if (Helpers.Helper.UserEntityData != null && Helpers.Helper.UserEntityData.Any())
+                if (Helper.UserEntityData != null && Helper.UserEntityData.Any())
                 {
-                    foreach (var userEntity in Helpers.Helper.UserEntityData)
-                        if (userEntity.Ticker.ToUpper().Contains(textBoxText) || userEntity.CompanyName.ToUpper().Contains(textBoxText))
+                    foreach (var userEntity in Helper.UserEntityData)
+                        if (userEntity.Ticker.ToUpper().Contains(textBoxText.ToUpper()) || userEntity.CompanyName.ToUpper().Contains(textBoxText.ToUpper()))
                         {
                             responseListFull.Add(new TickerInfo
                             {
@@ -906,7 +903,7 @@ namespace PriteTec.Helpers
                     {"tickers",JsonConvert.SerializeObject(tokenLabels)},
                 };
 
-                var purpose = new RequestsOld(url, dict, Helper.DecryptedUsid);
+                var purpose = new RequestsOld(url, dict, Helper.DecryptedUsid, false);
                 JObject jObject = purpose.GetJObject();
 
                 // Success is judged by an id in the reply; a missing id throws and returns false.
@@ -916,7 +913,7 @@ namespace PriteTec.Helpers
             }
             catch (Exception ex)
             {
-                Helpers.Helper.LogExceptionOnSystem("Error in /api/notes/ ", ex.ToString());
+                Helper.LogExceptionOnSystem("Error in /api/notes/ ", ex.ToString());
                 return false;
             }
         }
@@ -946,7 +943,7 @@ namespace PriteTec.Helpers
                     {"tag_type",tagType},
                     {"action","add" },
                     {"group",group},
-                }, Helper.DecryptedUsid);
+                }, Helper.DecryptedUsid, false);
 
                 JObject jObject = purpose.GetJObject();
                 if ((bool)jObject["response"]["status"] && jObject["result"] != null)
@@ -985,7 +982,7 @@ namespace PriteTec.Helpers
             }
             catch (Exception ex)
             {
-                Helpers.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
                 return new CategoryTagsResponse { IsSuccess = false };
             }
         }
@@ -1007,7 +1004,7 @@ namespace PriteTec.Helpers
                     {"counter","2" }
                 };
 
-                var purpose = new RequestsOld(url, dict, Helper.DecryptedUsid);
+                var purpose = new RequestsOld(url, dict, Helper.DecryptedUsid, false);
                 JObject jObject = purpose.GetJObject();
 
                 // Reuses the note list query only for its ticker facets; notes themselves are
@@ -1026,7 +1023,7 @@ namespace PriteTec.Helpers
             }
             catch (Exception ex)
             {
-                Helpers.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
                 return allUsedTags;
             }
         }
@@ -1105,10 +1102,10 @@ namespace PriteTec.Helpers
 
 
                 //add Custom/User Entities to the list.
-                if (Helpers.Helper.UserEntityData != null && Helpers.Helper.UserEntityData.Any())
+                if (Helper.UserEntityData != null && Helper.UserEntityData.Any())
                 {
-                    foreach (var userEntity in Helpers.Helper.UserEntityData)
-                        if (userEntity.Ticker.ToUpper().Contains(textBoxText) || userEntity.CompanyName.ToUpper().Contains(textBoxText))
+                    foreach (var userEntity in Helper.UserEntityData)
+                        if (userEntity.Ticker.ToUpper().Contains(textBoxText.ToUpper()) || userEntity.CompanyName.ToUpper().Contains(textBoxText.ToUpper()))
                         {
                             results.Add(new TickerInfo
                             {
@@ -1159,7 +1156,7 @@ namespace PriteTec.Helpers
             }
             catch (Exception ex)
             {
-                Helpers.Helper.LogExceptionOnSystem(ex.ToString());
+                Helper.LogExceptionOnSystem(ex.ToString());
                 // Returns null on any failure, so callers must check the result.
                 return jObject;
             }

@@ -32,6 +32,7 @@ namespace PriteTec.Helpers
         private JObject jObject;
         public string rawResponse;
         public static bool invalidatedForUpdate = false;
+        public static event Action SessionInvalidated;
         
         public RequestsOld(string v, Dictionary<string, string> parameters = null, string apiKey = "", bool useBase = true, bool postJson = false)
         {
@@ -174,6 +175,8 @@ namespace PriteTec.Helpers
             }
             catch (AggregateException ex)
             {
+                if (ex.InnerException is TaskCanceledException)
+                    isTimeOut = true;
                 if (response == null)
                 {
                     noInternet = true;
@@ -236,8 +239,9 @@ namespace PriteTec.Helpers
                     this.invalidSession = true;
                     Properties.Settings.Default.LoginStatus = false;
                     Helper.DecryptedApid = string.Empty;
-                    Helper.DecryptedApid = string.Empty;
+                    Helper.DecryptedUsid = string.Empty;
                     Properties.Settings.Default.Save();
+                    SessionInvalidated?.Invoke();
 
                     return;
                 }

@@ -73,7 +73,11 @@ namespace PriteTec.Models
                     webRequest.Proxy = myWebProxy;
                 }
                 else
-                    webRequest.Proxy = null;
+                {
+                    webRequest.Proxy = WebRequest.GetSystemWebProxy();
+                    webRequest.Proxy.Credentials = new NetworkCredential(Properties.Settings.Default.ProxyUsername.Trim(),
+                     Helper.Decrypt(Properties.Settings.Default.ProxyPassword, Helper.encryptKey));
+                }
 
 
                 using (Stream requestStream = webRequest.GetRequestStream())
@@ -99,10 +103,14 @@ namespace PriteTec.Models
         {
             Stream formDataStream = new MemoryStream();
 
-            // Every part after the first gets its leading CRLF from the next part's header, which
-            // requires parts to be written in this order.
+            // Every part after the first opens with CRLF before its boundary (RFC 2046 delimiter).
+            bool needsCLRF = false;
             foreach (var param in postParameters)
             {
+                if (needsCLRF)
+                    formDataStream.Write(encoding.GetBytes("\r\n"), 0, encoding.GetByteCount("\r\n"));
+                needsCLRF = true;
+
                 if (param.Value is FileParameter)
                 {
                     FileParameter fileToUpload = (FileParameter)param.Value;

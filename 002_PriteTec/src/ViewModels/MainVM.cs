@@ -398,6 +398,7 @@ namespace PriteTec.ViewModels
                 isClosingForRestart = false;
                 FileUploaderViewModel = new FileUploaderVM(this);
                 UploadStatusViewModel = new UploadStatusVM(this);
+                RequestsOld.SessionInvalidated += OnSessionInvalidated;
 
 
             }
@@ -673,7 +674,8 @@ namespace PriteTec.ViewModels
                     {
                         if (System.IO.File.Exists(fileName + fileExtWithDot))
                             System.IO.File.Delete(fileName + fileExtWithDot);
-                        System.IO.File.Move(fileName + "_old" + fileExtWithDot, fileName + fileExtWithDot);
+                        if (System.IO.File.Exists(fileName + "_old" + fileExtWithDot))
+                            System.IO.File.Move(fileName + "_old" + fileExtWithDot, fileName + fileExtWithDot);
                         ErrorDuringUpdate = true;
 
                     }
@@ -683,7 +685,7 @@ namespace PriteTec.ViewModels
                         fileNamesToDownload = System.IO.File.ReadAllLines(fileName + fileExtWithDot);
 
                     if (fileNamesToDownload == null)
-                        throw new ArgumentNullException();
+                        fileNamesToDownload = new string[0];
 
                     List<string> updatedFilesList = new List<string>();
 
@@ -780,6 +782,8 @@ namespace PriteTec.ViewModels
                             if (m == MessageBoxResult.Yes)
                             {
                                 isClosingForRestart = true;
+                                UploadStatusViewModel.SaveAllUploadsToDisc();
+                                ((App)System.Windows.Application.Current).ReleaseSingleInstance();
                                 System.Diagnostics.Process.Start(System.Windows.Application.ResourceAssembly.Location);
                                 System.Windows.Application.Current.Shutdown();
                             }
@@ -884,6 +888,8 @@ namespace PriteTec.ViewModels
 
                 Settings.Default.APID = "";
                 Settings.Default.USID = "";
+                Helper.DecryptedApid = "";
+                Helper.DecryptedUsid = "";
                 IsUserLoggedIn = false;
                 ShowLoginControl();
             }
@@ -918,6 +924,16 @@ namespace PriteTec.ViewModels
             {
                 Helper.LogExceptionOnSystem(ex.ToString());
             }
+        }
+
+        void OnSessionInvalidated()
+        {
+            System.Windows.Application.Current?.Dispatcher.BeginInvoke((Action)(() =>
+            {
+                NotifyPropertyChanged("IsUserLoggedIn");
+                IsUserLoggedIn = false;
+                ShowLoginControl();
+            }));
         }
 
         public void ShowLoginControl()

@@ -157,7 +157,7 @@ namespace PriteTec.ViewModels
                 Dispatcher.CurrentDispatcher.Invoke((Action)delegate
                 {
                     if (SendStatusList == null) return;
-                    int n = SendStatusList.Count(nts => nts.Progress == OfficeConstants.UploadStatus.OK.ToString());
+                    int n = SendStatusList.Count(nts => nts.Progress == OfficeConstants.UploadStatus.Completed.ToString());
                     // Guards against dividing by zero once every entry has been removed and the
                     // count is 0.
                     if (totalUploadsCount > 0)
@@ -175,13 +175,13 @@ namespace PriteTec.ViewModels
             {
                 // Any entry not marked OK switches the button to "Retry"; an empty or null list
                 // leaves it at "OK".
-                if (SendStatusList != null && SendStatusList.Any(ss => ss.Progress != Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.OK)))
+                if (SendStatusList != null && SendStatusList.Any(ss => ss.Progress != Enum.GetName(typeof(OfficeConstants.UploadStatus), OfficeConstants.UploadStatus.Completed)))
                     RetryButtonText = "Retry";
                 else
                     RetryButtonText = "OK";
 
-                // Runs through the view's dispatcher, so SetControl must have been called before
-                // this runs.
+                // Runs through the view's dispatcher, so nothing is refreshed before SetControl.
+                if (uploadStatusViewControl == null) return;
                 uploadStatusViewControl.Dispatcher.Invoke(
                 new Action(() =>
                 {
@@ -214,7 +214,7 @@ namespace PriteTec.ViewModels
             {
                 //Remove all successful uploads since no error to display.
 
-                var successList = SendStatusList.Where(sst => sst.Progress == OfficeConstants.UploadStatus.OK.ToString()).ToList();
+                var successList = SendStatusList.Where(sst => sst.Progress == OfficeConstants.UploadStatus.Completed.ToString()).ToList();
 
                 foreach (var item in successList)
                 {
@@ -246,7 +246,7 @@ namespace PriteTec.ViewModels
             {
                 if (AllUploadsList != null && AllUploadsList.Any())
                 {
-                    var successList = AllUploadsList.Where(sst => sst.Progress == OfficeConstants.UploadStatus.OK.ToString()).ToList();
+                    var successList = AllUploadsList.Where(sst => sst.Progress == OfficeConstants.UploadStatus.Completed.ToString()).ToList();
                     // Removal goes over a separate copy, because changing AllUploadsList while
                     // enumerating it would throw.
                     foreach (var item in successList)
@@ -286,7 +286,7 @@ namespace PriteTec.ViewModels
                 foreach (var item in AllUploadsList)
                 {
                     //save except in progress  or aborted upload items
-                    if (item.Progress == OfficeConstants.UploadStatus.OK.ToString() || item.Progress == OfficeConstants.UploadStatus.Error.ToString())
+                    if (item.Progress == OfficeConstants.UploadStatus.Completed.ToString() || item.Progress == OfficeConstants.UploadStatus.Failed.ToString())
                     {
                         savingItems.Add(item);
                     }

@@ -19,13 +19,18 @@ namespace PriteTec.Windows
             InitializeComponent();
         }
 
+        private void OkButton_Click(object sender, System.Windows.RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
+
         #region "TickerAutoCompleteTextBox"
         /// <summary>
         /// Builds ticker suggestions for the text typed so far, leaving out tickers already in the
         /// view model's Tickers list. Returns null if the search or anything outside the inner
         /// filtering step throws; the exception is logged.
         /// </summary>
-        private System.Collections.IEnumerable AutoCompleteTickerTextBox_ChangeItemsSource(string ticker)
+        private System.Collections.IEnumerable AutoCompleteTickerTextBox_ChangeItemsSource(string ticker, bool fromBackSpace)
         {
             try
             {
@@ -189,7 +194,7 @@ namespace PriteTec.Windows
         /// Suggests users not yet in ShareSettings. Entries are compared on the part before the
         /// first comma, ignoring case. On any error the full UserList is returned.
         /// </summary>
-        private System.Collections.IEnumerable AutoCompleteShareSettingTextBox_ChangeItemsSource(string text)
+        private System.Collections.IEnumerable AutoCompleteShareSettingTextBox_ChangeItemsSource(string text, bool fromBackSpace)
         {
 
             try
@@ -234,7 +239,7 @@ namespace PriteTec.Windows
         /// Suggests tags not yet in Tags. A leading '#' is ignored on both sides, so "#growth" and
         /// "growth" count as the same tag. On any error the full TagList is returned.
         /// </summary>
-        private System.Collections.IEnumerable AutoCompleteTagTextBox_ChangeItemsSource(string text)
+        private System.Collections.IEnumerable AutoCompleteTagTextBox_ChangeItemsSource(string text, bool fromBackSpace)
         {
 
             try

@@ -47,9 +47,8 @@ namespace PriteTec.Windows
         private void disableEnableOutlookAddin(bool enable)
         {
             string appdataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
-            // The DalretoPlugin folder must already exist, because File.Create throws
-            // DirectoryNotFoundException otherwise.
             string folderPath = appdataPath + "\\DalretoPlugin";
+            Directory.CreateDirectory(folderPath);
             string txtFilePath = folderPath + "\\DalretoDisableAddInRegistry.txt";
             if (File.Exists(folderPath + "\\DalretoDisableAddInRegistry.txt"))
             {
@@ -69,7 +68,7 @@ namespace PriteTec.Windows
                 {
                     // LoadBehavior 3 has Office load the add-in at startup. The disable branch
                     // writes 0 so it is not loaded.
-                    byte[] info = new UTF8Encoding(true).GetBytes("Windows Registry Editor Version 5.00\r\n[HKEY_CURRENT_USER\\Software\\Microsoft\\Office\\Outlook\\Addins\\GalmeLix]\r\n\"LoadBehavior\"=dword:0000003\r\n\"Description\"=\"GalmeLix\"\r\n\"Manifest\" = \"file:///C:/Users/devuser/Documents/Visual Studio 2013/Projects/dalretoexcel/DalretoUdfs/GalmeLix/bin/Debug/GalmeLix.vsto|vstolocal\"\r\n\"FriendlyName\" = \"GalmeLix\"");
+                    byte[] info = new UTF8Encoding(true).GetBytes("Windows Registry Editor Version 5.00\r\n[HKEY_CURRENT_USER\\Software\\Microsoft\\Office\\Outlook\\Addins\\GalmeLix]\r\n\"LoadBehavior\"=dword:00000003");
                     // Add some information to the file.
                     fs.Write(info, 0, info.Length);
                 }
@@ -80,7 +79,7 @@ namespace PriteTec.Windows
                 // end of the code block.
                 using (FileStream fs = File.Create(txtFilePath))
                 {
-                    byte[] info = new UTF8Encoding(true).GetBytes("Windows Registry Editor Version 5.00\r\n[HKEY_CURRENT_USER\\Software\\Microsoft\\Office\\Outlook\\Addins\\GalmeLix]\r\n\"LoadBehavior\"=dword:0000000\r\n\"Description\"=\"GalmeLix\"\r\n\"Manifest\" = \"file:///C:/Users/devuser/Documents/Visual Studio 2013/Projects/dalretoexcel/DalretoUdfs/GalmeLix/bin/Debug/GalmeLix.vsto|vstolocal\"\r\n\"FriendlyName\" = \"GalmeLix\"");
+                    byte[] info = new UTF8Encoding(true).GetBytes("Windows Registry Editor Version 5.00\r\n[HKEY_CURRENT_USER\\Software\\Microsoft\\Office\\Outlook\\Addins\\GalmeLix]\r\n\"LoadBehavior\"=dword:00000000");
                     // Add some information to the file.
                     fs.Write(info, 0, info.Length);
                 }
@@ -116,6 +115,7 @@ namespace PriteTec.Windows
         {
             string appdataPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
             string folderPath = appdataPath + "\\DalretoPlugin";
+            Directory.CreateDirectory(folderPath);
             string txtFilePath = folderPath + "\\DalretoDisableAddInRegistry.txt";
             if (File.Exists(folderPath + "\\DalretoDisableAddInRegistry.txt"))
             {
@@ -131,7 +131,7 @@ namespace PriteTec.Windows
                 // end of the code block.
                 using (FileStream fs = File.Create(txtFilePath))
                 {
-                    byte[] info = new UTF8Encoding(true).GetBytes("Windows Registry Editor Version 5.00\r\n[HKEY_CURRENT_USER\\Software\\Microsoft\\Office\\Word\\Addins\\PririRex]\r\n\"LoadBehavior\"=dword:00000003\r\n\"Description\"=\"PririRex\"\r\n\"Manifest\" = \"file:///C:/Users/devuser/Documents/Visual Studio 2013/Projects/dalretoexcel/DalretoUdfs/GalmeLix/bin/Debug/GalmeLix.vsto|vstolocal\"\r\n\"FriendlyName\" = \"GalmeLix\"");
+                    byte[] info = new UTF8Encoding(true).GetBytes("Windows Registry Editor Version 5.00\r\n[HKEY_CURRENT_USER\\Software\\Microsoft\\Office\\Word\\Addins\\PririRex]\r\n\"LoadBehavior\"=dword:00000003");
                     // Add some information to the file.
                     fs.Write(info, 0, info.Length);
                 }
@@ -142,7 +142,7 @@ namespace PriteTec.Windows
                 // end of the code block.
                 using (FileStream fs = File.Create(txtFilePath))
                 {
-                    byte[] info = new UTF8Encoding(true).GetBytes("Windows Registry Editor Version 5.00\r\n[HKEY_CURRENT_USER\\Software\\Microsoft\\Office\\Word\\Addins\\PririRex]\r\n\"LoadBehavior\"=dword:00000000\r\n\"Description\"=\"PririRex\"\r\n\"Manifest\" = \"file:///C:/Users/devuser/Documents/Visual Studio 2013/Projects/dalretoexcel/DalretoUdfs/GalmeLix/bin/Debug/GalmeLix.vsto|vstolocal\"\r\n\"FriendlyName\" = \"GalmeLix\"");
+                    byte[] info = new UTF8Encoding(true).GetBytes("Windows Registry Editor Version 5.00\r\n[HKEY_CURRENT_USER\\Software\\Microsoft\\Office\\Word\\Addins\\PririRex]\r\n\"LoadBehavior\"=dword:00000000");
                     // Add some information to the file.
                     fs.Write(info, 0, info.Length);
                 }

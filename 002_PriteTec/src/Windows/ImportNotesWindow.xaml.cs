@@ -12,6 +12,11 @@ namespace PriteTec.Windows
         {
             InitializeComponent();
         }
+        private void ImportButton_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
+
         /// <summary>
         /// Closing without setting DialogResult makes ShowDialog return false to the caller.
         /// </summary>

@@ -15,6 +15,11 @@ namespace PriteTec.Windows
             InitializeComponent();
         }
 
+        private void OkButton_Click(object sender, RoutedEventArgs e)
+        {
+            DialogResult = true;
+        }
+
         private void FieldSuggestionDG_MouseDoubleClick(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             // select/deselect on double click

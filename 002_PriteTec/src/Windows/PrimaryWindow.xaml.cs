@@ -93,6 +93,11 @@ namespace PriteTec.Windows
                 Helper.LogExceptionOnSystem(ex.ToString());
             }
         }
+        private void AddInsButton_Click(object sender, RoutedEventArgs e)
+        {
+            new EnableDisableAddIn { Owner = this }.ShowDialog();
+        }
+
         public void BringToForeground()
         {
             try

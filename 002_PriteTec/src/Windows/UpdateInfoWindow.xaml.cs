@@ -10,7 +10,6 @@ namespace PriteTec.Windows
     {
         public UpdateInfoWindow()
         {
-            // Builds the window from its XAML, whose content is an empty Grid.
             InitializeComponent();
         }
     }
