@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Backend;
@@ -32,14 +30,8 @@ namespace Tests
 
         public GalmeLixSendTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new Server(port, new[] { "bob@example.com:pw" });
-            server.Start();
-            OfficeConstants.apiEndPointDomain = "http://127.0.0.1:" + port + "/";
-            Settings.Default.user_domain = "http://127.0.0.1:" + port;
+            server = TestBackend.Start("bob@example.com:pw");
+            Settings.Default.user_domain = "http://127.0.0.1:" + server.Port;
             Settings.Default.login_status = false;
             Helper.httpClient = new HttpClient();
             Helper.noInternet = false;

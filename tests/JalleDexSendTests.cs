@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Threading;
 using Backend;
 using JalleDex;
@@ -33,15 +31,9 @@ namespace Tests
 
         public JalleDexSendTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new Server(port, new[] { "bob@example.com:pw" });
-            server.Start();
+            server = TestBackend.Start("bob@example.com:pw");
             server.Tags.Add(new Server.Tag { Id = "7", Name = "deal" });
-            OfficeConstants.apiEndPointDomain = "http://127.0.0.1:" + port + "/";
-            Settings.Default.user_domain = "http://127.0.0.1:" + port;
+            Settings.Default.user_domain = "http://127.0.0.1:" + server.Port;
             Helper.httpClient = new HttpClient();
             Helper.noInternet = false;
             var login = new RequestsOld(Settings.Default.user_domain + "/api/login_1/", new Dictionary<string, string> { { "email", "bob@example.com" }, { "password", "pw" } }, "", false);

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
@@ -122,15 +120,8 @@ namespace Tests
 
         public JalleDexJobTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new Server(port, new[] { "ann@example.com:secret:tfa", "bob@example.com:pw" });
-            server.Start();
-            OfficeConstants.apiEndPointDomain = "http://127.0.0.1:" + port + "/";
-            OfficeConstants.checkDomainUrl = OfficeConstants.apiEndPointDomain + "api/check_domain/";
-            userDomain = "http://127.0.0.1:" + port;
+            server = TestBackend.Start("ann@example.com:secret:tfa", "bob@example.com:pw");
+            userDomain = "http://127.0.0.1:" + server.Port;
             Settings.Default.user_domain = userDomain;
             Settings.Default.login_status = false;
             Helper.httpClient = new HttpClient();

@@ -2,9 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using Backend;
 using OfficeCommon;
 using OfficeCommon.Misc;
@@ -34,14 +32,8 @@ namespace Tests
 
         public PriteTecTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            server = new Server(port, new[] { "bob@example.com:pw", "tia@example.com:pw:tfa" });
-            server.Start();
-            OfficeConstants.apiEndPointDomain = "http://127.0.0.1:" + port + "/";
-            userDomain = "http://127.0.0.1:" + port;
+            server = TestBackend.Start("bob@example.com:pw", "tia@example.com:pw:tfa");
+            userDomain = "http://127.0.0.1:" + server.Port;
             Settings.Default.UserDomain = userDomain;
             Helper.httpClient = new HttpClient();
             Helper.DecryptedApid = Helper.DecryptedUsid = "";
@@ -103,7 +95,6 @@ namespace Tests
         public void SignInStepsWithOneTimeCode()
         {
             Assert.False(new ApiCaller(null).GetAddinWorkspaces()["app"].isSso);
-            OfficeConstants.checkDomainUrl = userDomain + "/api/check_domain/";
             var domain = new RequestsOld(OfficeConstants.checkDomainUrl, new Dictionary<string, string> { { "email", "tia@example.com" }, { "excel", "app" } }, "", false);
             Assert.Equal(server.Domain, (string)domain.GetJObject()["domain"]);
             var refused = new RequestsOld(userDomain + "/api/login_1/", new Dictionary<string, string> { { "email", "tia@example.com" }, { "password", "no" } }, "", false);

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
@@ -98,19 +96,8 @@ namespace Tests
     // ribbon are of that type; InvalidSessionLogsOut makes RequestsOld try).
     public class TaldaTroJobTests
     {
-        static readonly Server server = StartServer();
+        static readonly Server server = TestBackend.Start("user@example.com:password:tfa", "plain@example.com:password");
         static readonly string userDomain = "http://127.0.0.1:" + server.Port;
-
-        static Server StartServer()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var backend = new Server(port, new[] { "user@example.com:password:tfa", "plain@example.com:password" });
-            backend.Start();
-            return backend;
-        }
 
         public TaldaTroJobTests()
         {
