@@ -138,5 +138,20 @@ namespace Tests
             Assert.Same(created, server.Notes.Single());
             Assert.True(SpinWait.SpinUntil(() => created.Updated > created.Created, 5000));
         }
+
+        // J6: the clean-up timer's pass deletes the temp copies older than a day and keeps newer ones.
+        [Fact]
+        public void ClearTempNotesDeletesCopiesOlderThanADay()
+        {
+            string old = Path.Combine(tempDir, "old.msg"), recent = Path.Combine(tempDir, "recent.msg");
+            File.WriteAllText(old, "");
+            File.WriteAllText(recent, "");
+            // Mono takes a file's creation time from its oldest time stamp, Windows from its own.
+            File.SetCreationTime(old, DateTime.Now.AddDays(-2));
+            File.SetLastWriteTime(old, DateTime.Now.AddDays(-2));
+            Helper.ClearTempNotes();
+            Assert.True(SpinWait.SpinUntil(() => !File.Exists(old), 5000));
+            Assert.True(File.Exists(recent));
+        }
     }
 }

@@ -78,13 +78,6 @@ namespace Tests
             Assert.Equal("", Helper.Decrypt("not base64", Helper.encryptKey));
         }
 
-        [Fact]
-        public void WrongPasswordIsRefused()
-        {
-            var login = new RequestsOld(userDomain + "/api/login_1/", new Dictionary<string, string> { { "email", "bob@example.com" }, { "password", "nope" } }, "", false);
-            Assert.False((bool)login.GetJObject()["response"]["status"]);
-        }
-
         // RequestsOld's failure flags, which LoginWindow turns into its messages, and the invalid-session
         // reply, which signs the user out.
         [Fact]

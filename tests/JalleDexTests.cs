@@ -7,6 +7,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Backend;
 using JalleDex;
@@ -197,7 +198,7 @@ namespace Tests
         // J10: the lists the sync fills: users and groups, tags and categories, note kinds, user companies,
         // used tickers and the notebook settings.
         [Fact]
-        public void SyncFetchesTheUserLists()
+        public async Task SyncFetchesTheUserLists()
         {
             SignIn();
             server.Tags.Add(new Server.Tag { Id = "7", Name = "deal" });
@@ -213,7 +214,7 @@ namespace Tests
             Assert.Equal(server.Entities.Count(e => e.Private), api.FetchUserCompaniesTicker().Count);
             Assert.Equal("ACME", api.GetAllUsedTags().Single().TokenLabel);
             server.ShowPvtCompanies = false;
-            Assert.False((bool)api.FetchNotebookSettings().Result["result"]["show_pvt_companies"]);
+            Assert.False((bool)(await api.FetchNotebookSettings())["result"]["show_pvt_companies"]);
         }
 
         // J9: category_tags creates the comma-separated tags, which the reloaded tag list then holds; without a

@@ -183,6 +183,44 @@ namespace Tests
             Assert.Equal(row.ParentNoteId, server.Notes.Single().Id);
         }
 
+        // J14: a file picked for an existing note goes up as that note's attachment (save_attachment).
+        [Fact]
+        public void AddsFileToExistingNote()
+        {
+            SignIn();
+            var parent = Row("p.txt", "p");
+            Assert.True(new NoteUploader(db).Upload(parent, NoteUploader.LogEntry(parent, new List<UploadLogInfo>(), new List<UploadLogInfo>())));
+            var row = Row("d.txt", "d");
+            row.ParentNoteId = parent.ParentNoteId;
+            row.IsAddAttachment = true;
+            Assert.True(new NoteUploader(db).Upload(row, NoteUploader.LogEntry(row, new List<UploadLogInfo>(), new List<UploadLogInfo>())));
+            var child = server.Notes.Single(n => n.Id == row.AttachmentNoteId);
+            Assert.Equal(parent.ParentNoteId, child.ParentId);
+            Assert.Equal("d", System.Text.Encoding.UTF8.GetString(server.Files.Single(f => f.S3Key == child.S3Key).Bytes));
+        }
+
+        // J15: errors are appended to the log file, which is emptied once past 10 KB.
+        [Fact]
+        public void ErrorLogAppendsAndEmptiesPast10KB()
+        {
+            string logPath = OfficeConstants.priteTecLogsDir;
+            OfficeConstants.priteTecLogsDir = Path.Combine(dir, "DalretoErrorLog.txt");
+            try
+            {
+                Helper.LogExceptionOnSystem("first", "detail");
+                Assert.Contains("first" + Environment.NewLine + "detail", File.ReadAllText(OfficeConstants.priteTecLogsDir));
+                File.AppendAllText(OfficeConstants.priteTecLogsDir, new string('x', 11 * 1024));
+                Helper.LogExceptionOnSystem("second");
+                string text = File.ReadAllText(OfficeConstants.priteTecLogsDir);
+                Assert.DoesNotContain("first", text);
+                Assert.Contains("second", text);
+            }
+            finally
+            {
+                OfficeConstants.priteTecLogsDir = logPath;
+            }
+        }
+
         void SignIn()
         {
             var login = new RequestsOld(userDomain + "/api/login_1/", new Dictionary<string, string> { { "email", "bob@example.com" }, { "password", "pw" } }, "", false);

@@ -1526,8 +1526,8 @@ namespace TaldaTro
                 return;
 
             // entityIdQueue holds the FileAppDataPath of every note handed to a new
-            // SendToDalretoVM. Nothing in this class removes entries, so a given path is sent
-            // this way at most once per add-in lifetime.
+            // SendToDalretoVM, which removes it when that upload ends, so a note that failed again
+            // is resent on a later pass.
             if (entityIdQueue == null)
                 entityIdQueue = new List<string>();
 

@@ -237,7 +237,7 @@ namespace GalmeLix
                     Settings.Default.apid = "";
                     Helper.DecryptedApid = String.Empty;
                     Settings.Default.Save();
-                    RepaintRibbon();
+                    InvalidateRibbon();
                     return;
                 }
             }
@@ -248,10 +248,7 @@ namespace GalmeLix
             }
         }
 
-        /// <summary>
-        /// Kept apart so the rest of the constructor runs where the ribbon class cannot load.
-        /// </summary>
-        private static void RepaintRibbon()
+        private static void InvalidateRibbon()
         {
             OutlookRibbon.invalidateRibbon(null);
         }

@@ -22,7 +22,7 @@ namespace Backend
         // A user signs in by email; shares and user lists name the user by handle (the email before '@').
         public class User { public string Email, Password, FullName; public bool Tfa; public string Handle => Email.Split('@')[0]; }
         public class Session { public string Usid, Apid, Email; }
-        public class StoredFile { public string Id, S3Key, FileName, ContentType, Owner; public byte[] Bytes; }
+        public class StoredFile { public string Id, S3Key, FileName, ContentType; public byte[] Bytes; }
         public class Note
         {
             public string Id, Title, Type = "attachment", User, Ref, ParentId = "", FileId, S3Key, Kind, ThesisId = "", Active = "1", Collab = "0";
@@ -57,9 +57,9 @@ namespace Backend
             new Entity { Id = "acme:pvt", Label = "ACME", Name = "Acme Holdings", Private = true, Mapped = true },
         };
         public readonly List<Thesis> Theses = new List<Thesis>();
+        // Group name -> member handles.
         public readonly Dictionary<string, List<string>> Groups = new Dictionary<string, List<string>>();
         public readonly List<string> NoteKinds = new List<string> { "Meeting Note", "Research", "Model" };
-        public readonly Dictionary<string, JObject> Workspaces = new Dictionary<string, JObject> { ["app"] = JObject.FromObject(new { isSso = false, ssoUrl = "" }) };
         public readonly Dictionary<string, string> LatestVersions = new Dictionary<string, string> { ["uploader"] = "2.0", ["onenote"] = "2.0", ["outlook"] = "2.0", ["powerpoint"] = "2.0" };
         public string UpdateMessage = "Bug fixes and improvements.";
         public string Domain, ThesisGroup = "Analysts";
@@ -69,16 +69,20 @@ namespace Backend
         class Req
         {
             public NameValueCollection Form = new NameValueCollection(), Query;
-            public HttpListenerRequest Http;
-            public string View, Id, User;
+            public string Method, View, Id, Key, User;
             public int Status = 200;
             public List<StoredFile> Parts = new List<StoredFile>();
             public string F(string name) { var v = Form.GetValues(name)?.FirstOrDefault(); return string.IsNullOrEmpty(v) ? null : v; }
-            public List<string> L(string name) { var v = F(name); return v == null ? new List<string>() : JArray.Parse(v).Select(t => t.ToString()).ToList(); }
+            // A JSON list field without its empty entries.
+            public List<string> L(string name) { var v = F(name); return v == null ? new List<string>() : JArray.Parse(v).Select(t => t.ToString()).Where(t => t != "").ToList(); }
+            public List<string> Tickers(string name) => L(name).Select(t => t.ToLower()).Distinct().ToList();
         }
 
         readonly HttpListener listener = new HttpListener();
-        readonly Dictionary<string, Tuple<bool, Func<Req, JObject>>> routes;
+        readonly Dictionary<string, Func<Req, JObject>> routes;
+        // Views answered without a session; all others answer the invalid-session reply to a missing or unknown key.
+        static readonly HashSet<string> open = new HashSet<string> { "check_domain", "login_1", "login_2", "get_addin_workspaces",
+            "fetch_uploader_meta", "fetch_onenote_meta", "fetch_outlook_meta", "fetch_powerpoint_meta" };
         readonly Dictionary<string, string[]> pendingOtp = new Dictionary<string, string[]>();
         readonly object sync = new object();
         readonly Random random = new Random();
@@ -94,39 +98,37 @@ namespace Backend
                 var p = u.Split(':');
                 Users.Add(new User { Email = p[0], Password = p.Length > 1 ? p[1] : "", Tfa = p.Length > 2 && p[2] == "tfa", FullName = Cap(p[0].Split('@')[0]) + " User" });
             }
-            Groups["Analysts"] = Users.Select(u => u.Email).ToList();
+            Groups["Analysts"] = Users.Select(u => u.Handle).ToList();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
-            Func<Req, JObject> meta = Meta;
-            routes = new Dictionary<string, Tuple<bool, Func<Req, JObject>>>
+            routes = new Dictionary<string, Func<Req, JObject>>
             {
-                ["check_domain"] = Open(CheckDomain), ["login_1"] = Open(Login1), ["login_2"] = Open(Login2),
-                ["get_addin_workspaces"] = Open(r => Reply(Workspaces)),
-                ["fetch_uploader_meta"] = Open(meta), ["fetch_onenote_meta"] = Open(meta), ["fetch_outlook_meta"] = Open(meta), ["fetch_powerpoint_meta"] = Open(meta),
-                ["fetch_firewall_test"] = Key(FirewallTest), ["logout_account"] = Key(Logout),
-                ["get_username_with_group_details"] = Key(UsersWithGroups),
-                ["fetch_all_users"] = Key(r => Reply(Users.Select(u => new[] { "user", u.Handle, u.FullName }).Concat(Groups.Keys.Select(g => new[] { "group", g, g })))),
-                ["notebook_data"] = Key(r => Reply(new { user_groups = Groups.Select(g => new { name = g.Key, members = g.Value }) })),
-                ["initial_loading"] = Key(r => Reply(new { other_flags = new { notebook_thesis = ThesisGroup } })),
-                ["notebook_settings"] = Key(r => Reply(new { show_pvt_companies = ShowPvtCompanies })),
-                ["get_all_tags"] = Key(r => Reply(new { tags = Tags.Select(TagJson), categories = Categories.Select(c => new { id = c.Id, name = c.Name, group = c.Group }) })),
-                ["category_tags"] = Key(CategoryTags),
-                ["get_all_note_type_for_user"] = Key(r => Reply(NoteKinds.Select(k => new { custom_type_name = k }))),
-                ["fetch_user_companies_ticker"] = Key(r => Reply(Entities.Where(e => e.Private).Select(e => new { ticker = e.Id, company_name = e.Name }))),
-                ["search_entities"] = Key(SearchEntities), ["get_excel_autocomplete"] = Key(SearchEntities),
-                ["fetch_excel_ticker_labels"] = Key(TickerLabels),
-                ["upload"] = Key(Upload),
-                ["create_note_for_attachments"] = Key(CreateNoteForAttachments), ["notes"] = Key(NotesApi),
-                ["save_attachment"] = Key(SaveAttachment), ["update_attachment"] = Key(UpdateAttachment),
-                ["get_note_html"] = Key(GetNoteHtml), ["get_note_by_original_file_s3_id"] = Key(NoteByS3Id),
-                ["fetch_docs_meta_data"] = Key(DocsMetaData), ["fetch_notes_list_view"] = Key(ListView),
-                ["share_new_user_note"] = Key(Share), ["update_note_tag_ticker"] = Key(UpdateTagTicker),
-                ["set_note_kind"] = Key(r => Edit(r, "note_id", n => n.Kind = r.F("kind"))),
-                ["thesis_entity"] = Key(ThesisEntity),
+                ["check_domain"] = CheckDomain, ["login_1"] = Login1, ["login_2"] = Login2,
+                ["get_addin_workspaces"] = r => Reply(new { app = new { isSso = false, ssoUrl = "" } }),
+                ["fetch_uploader_meta"] = Meta, ["fetch_onenote_meta"] = Meta, ["fetch_outlook_meta"] = Meta, ["fetch_powerpoint_meta"] = Meta,
+                ["fetch_firewall_test"] = FirewallTest,
+                ["logout_account"] = r => { Sessions.RemoveAll(x => x.Usid == r.Key || x.Apid == r.Key); return Reply(null); },
+                ["get_username_with_group_details"] = UsersWithGroups,
+                ["fetch_all_users"] = r => Reply(Users.Select(u => new[] { "user", u.Handle, u.FullName }).Concat(Groups.Keys.Select(g => new[] { "group", g, g }))),
+                ["notebook_data"] = r => Reply(new { user_groups = Groups.Select(g => new { name = g.Key, members = g.Value }) }),
+                ["initial_loading"] = r => Reply(new { other_flags = new { notebook_thesis = ThesisGroup } }),
+                ["notebook_settings"] = r => Reply(new { show_pvt_companies = ShowPvtCompanies }),
+                ["get_all_tags"] = r => Reply(new { tags = Tags.Select(TagJson), categories = Categories.Select(c => new { id = c.Id, name = c.Name, group = c.Group }) }),
+                ["category_tags"] = CategoryTags,
+                ["get_all_note_type_for_user"] = r => Reply(NoteKinds.Select(k => new { custom_type_name = k })),
+                ["fetch_user_companies_ticker"] = r => Reply(Entities.Where(e => e.Private).Select(e => new { ticker = e.Id, company_name = e.Name })),
+                ["search_entities"] = SearchEntities, ["get_excel_autocomplete"] = SearchEntities,
+                ["fetch_excel_ticker_labels"] = TickerLabels,
+                ["upload"] = Upload,
+                ["create_note_for_attachments"] = CreateNoteForAttachments, ["notes"] = NotesApi,
+                ["save_attachment"] = SaveAttachment, ["update_attachment"] = UpdateAttachment,
+                ["get_note_html"] = GetNoteHtml, ["get_note_by_original_file_s3_id"] = NoteByS3Id,
+                ["fetch_docs_meta_data"] = DocsMetaData, ["fetch_notes_list_view"] = ListView,
+                ["share_new_user_note"] = Share, ["update_note_tag_ticker"] = UpdateTagTicker,
+                ["set_note_kind"] = r => Edit(r, "note_id", n => n.Kind = r.F("kind")),
+                ["thesis_entity"] = ThesisEntity,
             };
         }
 
-        static Tuple<bool, Func<Req, JObject>> Open(Func<Req, JObject> f) => Tuple.Create(true, f);
-        static Tuple<bool, Func<Req, JObject>> Key(Func<Req, JObject> f) => Tuple.Create(false, f);
         static string Cap(string s) => s.Length == 0 ? s : char.ToUpper(s[0]) + s.Substring(1);
         static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         string NewId() => (nextId++).ToString();
@@ -138,7 +140,9 @@ namespace Backend
             {
                 while (listener.IsListening)
                 {
-                    try { var ctx = listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => Handle(ctx)); }
+                    // A request the listener answered itself (411 to a POST without length) or whose client left
+                    // fails in Handle; the server stays up.
+                    try { var ctx = listener.GetContext(); ThreadPool.QueueUserWorkItem(_ => { try { Handle(ctx); } catch (Exception) { } }); }
                     catch (Exception) { }
                 }
             }) { IsBackground = true }.Start();
@@ -160,7 +164,7 @@ namespace Backend
 
         void Handle(HttpListenerContext ctx)
         {
-            var r = new Req { Http = ctx.Request, Query = HttpUtility.ParseQueryString(ctx.Request.Url.Query) };
+            var r = new Req { Method = ctx.Request.HttpMethod, Query = HttpUtility.ParseQueryString(ctx.Request.Url.Query) };
             JObject answer;
             try
             {
@@ -170,32 +174,26 @@ namespace Backend
                 if (type.StartsWith("multipart/form-data"))
                     ReadMultipart(body.ToArray(), type.Substring(type.IndexOf("boundary=") + 9).Trim('"'), r);
                 else
-                {
-                    var text = Encoding.UTF8.GetString(body.ToArray());
-                    if (text.TrimStart().StartsWith("{"))
-                        foreach (var p in JObject.Parse(text).Properties()) r.Form[p.Name] = p.Value.ToString();
-                    else
-                        r.Form = HttpUtility.ParseQueryString(text);
-                }
+                    r.Form = HttpUtility.ParseQueryString(Encoding.UTF8.GetString(body.ToArray()));
                 // The path is /api/VIEW/[ID/], /user/VIEW/ or /upload/; any other path is no endpoint.
                 var segs = ctx.Request.Url.AbsolutePath.Split(new[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                 if (segs.Length > 0 && (segs[0] == "api" || segs[0] == "user")) segs = segs.Skip(1).ToArray();
                 r.View = segs.Length == 1 || segs.Length == 2 ? segs[0] : "";
                 r.Id = segs.Length == 2 ? segs[1] : null;
-                Tuple<bool, Func<Req, JObject>> route;
+                // The key: form field apikey, else the query's, else the usid or apid cookie (the GETs send cookies).
+                r.Key = r.F("apikey") ?? r.Query["apikey"] ?? ctx.Request.Cookies["usid"]?.Value ?? ctx.Request.Cookies["apid"]?.Value;
                 lock (sync)
                 {
-                    var key = r.F("apikey") ?? r.Query["apikey"] ?? ctx.Request.Cookies["usid"]?.Value ?? ctx.Request.Cookies["apid"]?.Value;
-                    r.User = Sessions.FirstOrDefault(s => key != null && (s.Usid == key || s.Apid == key))?.Email;
-                    if (!routes.TryGetValue(r.View, out route))
+                    r.User = Sessions.FirstOrDefault(s => r.Key != null && (s.Usid == r.Key || s.Apid == r.Key))?.Email;
+                    if (!routes.TryGetValue(r.View, out var route))
                     {
                         r.Status = 404;
                         answer = Reply(null, new { status = false, msg = "No such endpoint" });
                     }
-                    else if (!route.Item1 && r.User == null)
+                    else if (r.User == null && !open.Contains(r.View))
                         answer = new JObject { ["success"] = false, ["response"] = JObject.FromObject(new { status = false, invalid_session = true, msg = "Invalid session" }) };
                     else
-                        answer = route.Item2(r);
+                        answer = route(r);
                 }
             }
             catch (Exception ex)
@@ -312,13 +310,6 @@ namespace Backend
             return Reply(new { username = r.User, user_group_with_fullname = names, other_flags = new { notebook_rms = NotebookRms } });
         }
 
-        JObject Logout(Req r)
-        {
-            var key = r.F("apikey") ?? r.Query["apikey"] ?? r.Http.Cookies["usid"]?.Value ?? r.Http.Cookies["apid"]?.Value;
-            Sessions.RemoveAll(s => s.Usid == key || s.Apid == key);
-            return Reply(null);
-        }
-
         JObject Meta(Req r)
         {
             var kind = r.View.Substring(6, r.View.Length - 11);
@@ -383,11 +374,14 @@ namespace Backend
 
         Entity FindEntity(string t) => Entities.FirstOrDefault(x => string.Equals(x.Id, t, StringComparison.OrdinalIgnoreCase) || string.Equals(x.Label, t, StringComparison.OrdinalIgnoreCase));
 
+        string Label(string ticker) => FindEntity(ticker)?.Label ?? ticker;
+
+        // Keys are the sent tickers as JSON lists (the callers strip brackets and quotes), values the labels.
         JObject TickerLabels(Req r)
         {
             var result = new JObject();
-            foreach (var t in r.L("tickers").Where(t => FindEntity(t.Trim()) != null))
-                result[JsonConvert.SerializeObject(new[] { t })] = FindEntity(t.Trim()).Label;
+            foreach (var t in r.L("tickers"))
+                if (FindEntity(t.Trim()) is Entity e) result[JsonConvert.SerializeObject(new[] { t })] = e.Label;
             return Reply(result);
         }
 
@@ -399,14 +393,18 @@ namespace Backend
             if (part == null) return new JObject { ["success"] = false, ["error"] = "No file" };
             part.Id = NewId();
             part.S3Key = "attachments/" + Guid.NewGuid().ToString("N") + "/" + part.FileName;
-            part.Owner = r.User;
             var byName = MimeMapping.GetMimeMapping(part.FileName);
             part.ContentType = byName != "application/octet-stream" ? byName : part.ContentType ?? byName;
             Files.Add(part);
             return JObject.FromObject(new { success = true, id = part.Id, s3_key = part.S3Key, filename = part.FileName, data = new { content_type = part.ContentType } });
         }
 
-        bool Visible(Note n, string user) => n.User == user || n.Allowed.Contains(FindUser(user)?.Handle) || n.AllowedGroups.Any(g => Groups.TryGetValue(g, out var m) && m.Contains(user));
+        // Shares and groups name users by handle.
+        bool Visible(Note n, string user)
+        {
+            var handle = FindUser(user)?.Handle;
+            return n.User == user || n.Allowed.Contains(handle) || n.AllowedGroups.Any(g => Groups.TryGetValue(g, out var m) && m.Contains(handle));
+        }
 
         Note Find(string id, string user) => Notes.FirstOrDefault(n => n.Id == id && Visible(n, user));
 
@@ -424,51 +422,50 @@ namespace Backend
             foreach (var d in JArray.Parse(r.F("dataDict") ?? "[]"))
             {
                 var n = AddNote(r, (string)d["title"] ?? (string)d["filename"], (string)d["file_id"]);
-                n.Allowed.AddRange(r.L("shared_users").Where(u => u != ""));
-                n.AllowedGroups.AddRange(r.L("shared_groups").Where(g => g != ""));
-                n.Tickers.AddRange(r.L("added_tickers").Where(t => t != "").Select(t => t.ToLower()).Distinct());
-                n.TagIds.AddRange(r.L("added_tags").Where(t => t != ""));
+                n.Allowed.AddRange(r.L("shared_users"));
+                n.AllowedGroups.AddRange(r.L("shared_groups"));
+                n.Tickers.AddRange(r.Tickers("added_tickers"));
+                n.TagIds.AddRange(r.L("added_tags"));
                 ids.Add(n.Id);
             }
-            return Reply(new { note_ids = ids }, new { status = ids.Count > 0, note_id_arr = ids });
+            return Reply(null, new { status = ids.Count > 0, note_id_arr = ids });
         }
 
         // POST notes/ creates (a second note with the same ref answers 409 with the existing id); notes/{id}/ updates.
         JObject NotesApi(Req r)
         {
+            Note n;
             if (r.Id == null)
             {
-                var existing = r.F("ref") == null ? null : Notes.FirstOrDefault(n => n.Ref == r.F("ref") && n.User == r.User);
+                var existing = r.F("ref") == null ? null : Notes.FirstOrDefault(x => x.Ref == r.F("ref") && x.User == r.User);
                 if (existing != null)
                 {
                     r.Status = 409;
                     return JObject.FromObject(new { error = new { message = "A note with this ref exists", inner_error = new { id = existing.Id } } });
                 }
-                var file = JArray.Parse(r.F("file") ?? "[]").FirstOrDefault();
-                var n = AddNote(r, r.F("title"), (string)file?["file_id"]);
+                n = AddNote(r, r.F("title"), (string)JArray.Parse(r.F("file") ?? "[]").FirstOrDefault()?["file_id"]);
                 n.Ref = r.F("ref");
                 n.Type = r.F("type") ?? n.Type;
                 n.Kind = r.F("category");
                 n.Attachments.AddRange(JArray.Parse(r.F("attachments") ?? "[]").Select(a => (string)a["file_id"]));
-                n.Tickers.AddRange(r.L("tickers").Where(t => t != "").Select(t => t.ToLower()).Distinct());
-                n.TagIds.AddRange(r.L("tags").Where(t => t != ""));
-                n.Allowed.AddRange(r.L("allowed_users").Where(u => u != ""));
-                n.AllowedGroups.AddRange(r.L("allowed_groups").Where(g => g != ""));
-                var o = Reply(null);
-                o["id"] = n.Id;
-                return o;
+                n.Tickers.AddRange(r.Tickers("tickers"));
+                n.TagIds.AddRange(r.L("tags"));
+                n.Allowed.AddRange(r.L("allowed_users"));
+                n.AllowedGroups.AddRange(r.L("allowed_groups"));
             }
-            var note = Find(r.Id, r.User);
-            if (note == null)
+            else
             {
-                r.Status = 404;
-                return JObject.FromObject(new { error = new { message = "No such note" } });
+                if ((n = Find(r.Id, r.User)) == null)
+                {
+                    r.Status = 404;
+                    return JObject.FromObject(new { error = new { message = "No such note" } });
+                }
+                if (r.F("tickers") != null) n.Tickers = r.Tickers("tickers");
+                if (r.F("created_at") != null) n.Created = Time(r.F("created_at"));
+                n.Updated = r.F("updated_at") != null ? Time(r.F("updated_at")) : Now;
             }
-            if (r.F("tickers") != null) note.Tickers = r.L("tickers").Where(t => t != "").Select(t => t.ToLower()).Distinct().ToList();
-            if (r.F("created_at") != null) note.Created = Time(r.F("created_at"));
-            note.Updated = r.F("updated_at") != null ? Time(r.F("updated_at")) : Now;
             var ok = Reply(null);
-            ok["id"] = note.Id;
+            ok["id"] = n.Id;
             return ok;
         }
 
@@ -513,9 +510,8 @@ namespace Backend
             if (n == null) return Reply(new { status = false, msg = "No access" });
             return Reply(new
             {
-                status = true, active = n.Active, parent_id = n.ParentId, title = n.Title, id = n.Id, kind = n.Kind ?? "",
-                userTickers = n.Tickers, tag_ids = n.TagIds, allowed = n.Allowed, allowed_groups = n.AllowedGroups,
-                attachments = n.Attachments, user = n.User, html = ""
+                status = true, active = n.Active, parent_id = n.ParentId, title = n.Title, id = n.Id,
+                userTickers = n.Tickers, tag_ids = n.TagIds, allowed = n.Allowed, allowed_groups = n.AllowedGroups
             });
         }
 
@@ -529,7 +525,7 @@ namespace Backend
         {
             var result = new JObject();
             foreach (var n in r.L("doc_ids").Select(id => Find(id, r.User)).Where(n => n != null))
-                result[n.Id] = JObject.FromObject(new { entity_info = n.Tickers.Select(t => { var e = FindEntity(t); return new[] { e?.Label ?? t.ToUpper(), e?.Name ?? t }; }) });
+                result[n.Id] = JObject.FromObject(new { entity_info = n.Tickers.Select(t => new[] { Label(t).ToUpper(), FindEntity(t)?.Name ?? t }) });
             return Reply(result);
         }
 
@@ -551,7 +547,7 @@ namespace Backend
         JObject ListView(Req r)
         {
             string q = r.F("query") ?? "", mode = r.F("mode") ?? "all";
-            List<string> types = r.L("typ"), tags = r.L("tags"), tickers = r.L("tickers").Select(t => t.ToLower()).ToList();
+            List<string> types = r.L("typ"), tags = r.L("tags"), tickers = r.Tickers("tickers");
             var found = Notes.Where(n => Visible(n, r.User)
                     && (mode != "mine" || n.User == r.User) && (mode != "shared" || n.User != r.User)
                     && (q == "" || (n.Title ?? "").IndexOf(q, StringComparison.OrdinalIgnoreCase) >= 0 || n.Tickers.Contains(q.ToLower()))
@@ -562,9 +558,9 @@ namespace Backend
             {
                 id = n.Id, thesis_id = n.ThesisId, note_title = n.Title, allowed = n.Allowed, allowed_groups = n.AllowedGroups, type = n.Type,
                 note_creation_date = n.Created, timestamp = n.Updated, user = n.User, collab = n.Collab, tag_ids = n.TagIds,
-                ticker_details = n.Tickers.ToDictionary(t => t, t => new { label = t })
+                ticker_details = n.Tickers.ToDictionary(t => t, t => new { label = Label(t) })
             });
-            var terms = found.SelectMany(n => n.Tickers).GroupBy(t => t).Select(g => new { key = g.Key, term = g.Key, count = g.Count() });
+            var terms = found.SelectMany(n => n.Tickers).GroupBy(t => t).Select(g => new { key = g.Key, term = Label(g.Key), count = g.Count() });
             return Reply(new { notes, total = found.Count, facets = new { tickers = new { terms } } });
         }
 
@@ -593,7 +589,7 @@ namespace Backend
         JObject ThesisEntity(Req r)
         {
             var t = r.Id != null ? Theses.FirstOrDefault(x => x.Id == r.Id) : Theses.FirstOrDefault(x => x.Tabs.Any(tab => tab.Id == r.F("tab_id")));
-            if (r.Http.HttpMethod == "GET")
+            if (r.Method == "GET")
             {
                 if (t == null) return Reply(new { res = new object[0] }, new { status = false });
                 var res = ThesisState(t);

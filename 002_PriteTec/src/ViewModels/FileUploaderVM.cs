@@ -255,6 +255,7 @@ namespace PriteTec.ViewModels
                     if (TagsDetails != null && !string.IsNullOrEmpty(row.TagIds))
                         row.Tags = mainVM.commonHelper.ConvertHashTagIdsToHashTags(TagsDetails, row.TagIds);
                     filesToUploadList.Add(row);
+                    SaveOnAutoUploadChange(row);
                 }
                 ThreadPool.QueueUserWorkItem(state => UploadRevisions());
             }
@@ -262,6 +263,25 @@ namespace PriteTec.ViewModels
             {
                 Helper.LogExceptionOnSystem(ex.ToString());
             }
+        }
+
+        /// <summary>
+        /// Stores the row when its auto upload box changes, so its revisions go on after a restart.
+        /// </summary>
+        void SaveOnAutoUploadChange(NoteToSendInfoBase row)
+        {
+            row.PropertyChanged += (sender, e) =>
+            {
+                try
+                {
+                    if (e.PropertyName == "IsSelectedForAutoUpload")
+                        mainVM.liteDbHelper.DbUpdateUploaderFileInfo(row);
+                }
+                catch (Exception ex)
+                {
+                    Helper.LogExceptionOnSystem(ex.ToString());
+                }
+            };
         }
 
         public void SetUploadRevisionTimer(string intervalMinutes)
@@ -403,6 +423,7 @@ namespace PriteTec.ViewModels
                 {
                     mainVM.liteDbHelper.DbUpdateUploaderFileInfo(row);
                     FilesToUploadList.Add(row);
+                    SaveOnAutoUploadChange(row);
                 }
                 RefreshView();
             }

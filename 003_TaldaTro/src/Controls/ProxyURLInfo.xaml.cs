@@ -42,8 +42,6 @@ namespace TaldaTro.Controls
                 this.ProxyIP = uri.Host.ToString();
                 this.ProxyPort = uri.Port.ToString();
 
-                this.DataContext = this;
-
                 // Clear the system fields in that case instead of showing the destination host as
                 // if it were a proxy.
                 if( this.ProxyIP.ToLower().Contains("google") )
@@ -58,6 +56,9 @@ namespace TaldaTro.Controls
                     this.ManualProxyIP = Properties.Settings.Default.ProxyIP;
                     this.ManualProxyPort = Properties.Settings.Default.ProxyPort;
                 }
+
+                // Set last: the fields above raise no change notice.
+                this.DataContext = this;
             }
             catch(Exception ex)
             {
@@ -72,15 +73,6 @@ namespace TaldaTro.Controls
             {
                 if( this.radioButtonManualProxy.IsChecked.Value )
                 {
-                    // let's just save the Manual IP and PORT
-                    Properties.Settings.Default.ProxyIP = this.ManualProxyIP.ToString();
-                    Properties.Settings.Default.ProxyPort = this.ManualProxyPort.ToString();
-                    Properties.Settings.Default.IsManualProxyMode = true;
-
-                    // Settings are saved before the checks below, so a failed check still leaves
-                    // the manual values stored.
-                    Properties.Settings.Default.Save();
-                    
                     // check all this unless the boxes are empty
                     if( !String.IsNullOrEmpty(this.textBoxPortManual.Text) )
                     {
@@ -101,6 +93,12 @@ namespace TaldaTro.Controls
                         System.Windows.MessageBox.Show("IP or Port cannot be empty.", " Dalreto", MessageBoxButton.OK, MessageBoxImage.Warning);
                         return;
                     }
+
+                    // let's just save the Manual IP and PORT, once the port is known to be an integer
+                    Properties.Settings.Default.ProxyIP = this.ManualProxyIP.ToString();
+                    Properties.Settings.Default.ProxyPort = this.ManualProxyPort.ToString();
+                    Properties.Settings.Default.IsManualProxyMode = true;
+                    Properties.Settings.Default.Save();
                     
                     var uriBuilderTest = new UriBuilder(this.ManualProxyIP);
                     // A port outside 0 to 65535 makes UriBuilder throw; the catch only logs it and

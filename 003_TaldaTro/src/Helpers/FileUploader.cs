@@ -73,7 +73,11 @@ namespace TaldaTro.Helpers
                     webRequest.Proxy = myWebProxy;
                 }
                 else
-                    webRequest.Proxy = null;
+                {
+                    webRequest.Proxy = WebRequest.GetSystemWebProxy();
+                    webRequest.Proxy.Credentials = new NetworkCredential(Properties.Settings.Default.ProxyUsername.Trim(),
+                     Helper.Decrypt(Properties.Settings.Default.ProxyPassword, Helper.encryptKey));
+                }
 
 
                 using (Stream requestStream = webRequest.GetRequestStream())
@@ -99,14 +103,12 @@ namespace TaldaTro.Helpers
         {
             Stream formDataStream = new MemoryStream();
 
+            // Every part after the first opens with CRLF before its boundary (RFC 2046 delimiter).
             bool needsCLRF = false;
-
             foreach (var param in postParameters)
             {
-                // Each part after the first starts with a CRLF, which ends the previous part's content.
                 if (needsCLRF)
                     formDataStream.Write(encoding.GetBytes("\r\n"), 0, encoding.GetByteCount("\r\n"));
-
                 needsCLRF = true;
 
                 if (param.Value is FileParameter)

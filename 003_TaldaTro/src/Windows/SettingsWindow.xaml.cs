@@ -25,9 +25,6 @@ namespace TaldaTro.Windows
             {
                 InitializeComponent();
 
-                // Set Data Context.
-                DataContext = this;
-
                 ribbon = addIn;
                 Closed += (sender, e) => AddIn.settingsWindow = null;
 
@@ -53,6 +50,9 @@ namespace TaldaTro.Windows
                     ManualProxyIP = Properties.Settings.Default.ProxyIP;
                     ManualProxyPort = Properties.Settings.Default.ProxyPort;
                 }
+
+                // Set Data Context, after the proxy fields above, which raise no change notice.
+                DataContext = this;
             }
             catch (Exception ex) { Helper.LogExceptionOnSystem(ex.ToString()); }
         }
@@ -63,11 +63,6 @@ namespace TaldaTro.Windows
             {
                 if (radioButtonManualProxy.IsChecked == true)
                 {
-                    Properties.Settings.Default.ProxyIP = ManualProxyIP.ToString();
-                    Properties.Settings.Default.ProxyPort = ManualProxyPort.ToString();
-                    Properties.Settings.Default.IsManualProxyMode = true;
-                    Properties.Settings.Default.Save();
-
                     // The integer check runs only on a non-empty port. An empty port is caught by
                     // the emptiness check below.
                     if (!string.IsNullOrEmpty(textBoxPortManual.Text))
@@ -86,6 +81,12 @@ namespace TaldaTro.Windows
                         MessageBox.Show("IP or Port cannot be empty.", " Dalreto", MessageBoxButton.OK, MessageBoxImage.Exclamation);
                         return;
                     }
+
+                    // Saved only once the port is known to be an integer.
+                    Properties.Settings.Default.ProxyIP = ManualProxyIP.ToString();
+                    Properties.Settings.Default.ProxyPort = ManualProxyPort.ToString();
+                    Properties.Settings.Default.IsManualProxyMode = true;
+                    Properties.Settings.Default.Save();
 
                     // The manual address and port are joined into one proxy URI for the test
                     // request.

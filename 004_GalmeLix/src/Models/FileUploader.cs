@@ -73,7 +73,11 @@ namespace GalmeLix.Models
                     webRequest.Proxy = myWebProxy;
                 }
                 else
-                    webRequest.Proxy = null;
+                {
+                    webRequest.Proxy = WebRequest.GetSystemWebProxy();
+                    webRequest.Proxy.Credentials = new NetworkCredential(Properties.Settings.Default.ProxyUsername.Trim(),
+                     Helper.Decrypt(Properties.Settings.Default.ProxyPassword, Helper.encryptKey));
+                }
 
 
                 using (Stream requestStream = webRequest.GetRequestStream())

@@ -42,8 +42,6 @@ namespace JalleDex.Controls
                 this.ProxyIP = uri.Host.ToString();
                 this.ProxyPort = uri.Port.ToString();
 
-                this.DataContext = this;
-
                 // Clear the system fields in that case instead of showing the destination host as
                 // if it were a proxy.
                 if( this.ProxyIP.ToLower().Contains("google") )
@@ -58,6 +56,9 @@ namespace JalleDex.Controls
                     this.ManualProxyIP = Properties.Settings.Default.ProxyIP;
                     this.ManualProxyPort = Properties.Settings.Default.ProxyPort;
                 }
+
+                // Set last: the fields above raise no change notice.
+                this.DataContext = this;
             }
             catch(Exception ex)
             {

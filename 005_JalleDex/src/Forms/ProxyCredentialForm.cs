@@ -28,7 +28,6 @@ namespace JalleDex.Forms
                 okButton, cancelButton });
             AcceptButton = okButton;
             CancelButton = cancelButton;
-            userNameTextBox.Text = Settings.Default.ProxyUsername;
         }
 
         private void OkButton_Click(object sender, EventArgs e)

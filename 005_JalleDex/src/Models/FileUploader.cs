@@ -73,7 +73,11 @@ namespace JalleDex.Models
                     webRequest.Proxy = myWebProxy;
                 }
                 else
-                    webRequest.Proxy = null;
+                {
+                    webRequest.Proxy = WebRequest.GetSystemWebProxy();
+                    webRequest.Proxy.Credentials = new NetworkCredential(Properties.Settings.Default.ProxyUsername.Trim(),
+                     Helper.Decrypt(Properties.Settings.Default.ProxyPassword, Helper.encryptKey));
+                }
 
 
                 using (Stream requestStream = webRequest.GetRequestStream())
@@ -99,7 +103,7 @@ namespace JalleDex.Models
         {
             Stream formDataStream = new MemoryStream();
 
-            // Every part after the first is preceded by a CRLF, which belongs to its boundary.
+            // Every part after the first opens with CRLF before its boundary (RFC 2046 delimiter).
             bool needsCLRF = false;
             foreach (var param in postParameters)
             {

@@ -204,8 +204,11 @@ namespace JalleDex.VM
                     SendItems(itemsToSend);
                     return;
                 }
-                closeWindow?.Invoke();
-                ribbon.OnSyncClick(null);
+                if (!retry)
+                {
+                    closeWindow?.Invoke();
+                    ribbon.OnSyncClick(null);
+                }
                 ThreadPool.QueueUserWorkItem(unusedState => SendItems(itemsToSend));
             }
             catch (Exception ex)

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
 
-namespace TaldaTro.User_Controls
+namespace OfficeCommon.Controls
 {
     /// <summary>
     /// Visible when the bound selector equals the converter parameter, else collapsed.
