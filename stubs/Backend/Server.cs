@@ -133,12 +133,15 @@ namespace Backend
         static long Now => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         string NewId() => (nextId++).ToString();
 
+        volatile bool stopped;
+
         public void Start()
         {
             listener.Start();
             new Thread(() =>
             {
-                while (listener.IsListening)
+                // Mono's HttpListener still says IsListening after Close, so the loop ends on its own flag.
+                while (!stopped)
                 {
                     // A request the listener answered itself (411 to a POST without length) or whose client left
                     // fails in Handle; the server stays up.
@@ -148,7 +151,11 @@ namespace Backend
             }) { IsBackground = true }.Start();
         }
 
-        public void Stop() => listener.Close();
+        public void Stop()
+        {
+            stopped = true;
+            listener.Close();
+        }
 
         public static void Main(string[] args)
         {
